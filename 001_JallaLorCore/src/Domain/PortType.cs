@@ -1,0 +1,11 @@
+/*
+ * Transport protocol of a forwarded port: TCP or UDP.
+ */
+namespace JallaLor.Core.Domain
+{
+    public enum PortType
+    {
+        Tcp,
+        Udp
+    }
+}

@@ -1,0 +1,7 @@
+namespace JallaLor.Core.Vpn
+{
+    public abstract class ConnectionParams
+    {
+        
+    }
+}

@@ -1,0 +1,19 @@
+using JallaLor.Core.Domain;
+using System;
+
+namespace JallaLor.Core.WebApi
+{
+    public class JallaLorApiConnectionParams : Credentials
+    {
+        public Uri BaseUrl { get; }
+        public string Authorization { get; }
+
+        public JallaLorApiConnectionParams(Uri baseUrl, string login, string password)
+        {
+            BaseUrl = baseUrl;
+
+            SecureLogin = ConvertToSecureLogin(login);
+            SecurePassword = ConvertToSecurePassword(password);
+        }
+    }
+}

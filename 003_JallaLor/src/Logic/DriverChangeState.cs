@@ -1,0 +1,48 @@
+using System;
+using System.Diagnostics;
+
+namespace JallaLor.Logic
+{
+  public static class DriverChangeState
+  {
+    //check and enable tap adapter, if disabled
+    public static bool NoTapDriver;
+    public static void EnableTap()
+    {
+      var enableTap = new Process();
+      if (!Environment.Is64BitOperatingSystem)
+      {
+        enableTap.StartInfo.FileName = ProgramState.ProgramPath + "\\utils\\devcon\\x86\\devcon.exe";
+        enableTap.StartInfo.WorkingDirectory = ProgramState.ProgramPath + "\\utils\\devcon\\x86";
+      }
+      else
+      {
+        enableTap.StartInfo.FileName = ProgramState.ProgramPath + "\\utils\\devcon\\x64\\devcon.exe";
+        enableTap.StartInfo.WorkingDirectory = ProgramState.ProgramPath + "\\utils\\devcon\\x64";
+      }
+      enableTap.StartInfo.Arguments = "find *tap0901*";
+      enableTap.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+      enableTap.StartInfo.UseShellExecute = false;
+      enableTap.StartInfo.CreateNoWindow = true;
+      enableTap.StartInfo.RedirectStandardOutput = true;
+      enableTap.Start();
+      var commandResult = enableTap.StandardOutput.ReadToEnd();
+      if (commandResult.Contains("matching device(s) found"))
+      {
+        var nameLength = commandResult.Substring(0, 15);
+        enableTap.StartInfo.Arguments = "status \"@\"" + nameLength + "\"";
+        enableTap.Start();
+        commandResult = enableTap.StandardOutput.ReadToEnd();
+        if (commandResult.Contains("Device is disabled"))
+        {
+          enableTap.StartInfo.Arguments = "enable \"@\"" + nameLength + "\"";
+          enableTap.Start();
+        }
+        NoTapDriver = false;
+        return;
+      }
+      Program.Log("Tap driver not found! Stop OVPN", null);
+      NoTapDriver = true;
+    }
+  }
+}
