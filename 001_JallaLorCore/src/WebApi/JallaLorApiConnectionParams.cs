@@ -1,5 +1,6 @@
 using JallaLor.Core.Domain;
 using System;
+using System.Text;
 
 namespace JallaLor.Core.WebApi
 {
@@ -14,6 +15,7 @@ namespace JallaLor.Core.WebApi
 
             SecureLogin = ConvertToSecureLogin(login);
             SecurePassword = ConvertToSecurePassword(password);
+            Authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(login + ":" + password));
         }
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.NetworkInformation;
-using JallaLor.Model;
 
 namespace JallaLor.Logic
 {

@@ -10,7 +10,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using JallaLor.Core.Domain;
-using JallaLor.Core.WebApi.JallaLorApiConnector;
+using static JallaLor.Core.WebApi.JallaLorApiConnector;
 using JallaLor.Logic;
 using JallaLor.Properties;
 using JallaLor.Windows;
@@ -304,7 +304,7 @@ namespace JallaLor.UserControls
                             MessageBoxButton.OK, MessageBoxImage.Error);
                     }
 
-                    if (ProgramState.CurrentMainArea.CurrentState == Enums.State.Disconnected)
+                    if (ProgramState.CurrentMainArea.CurrentState == ProgramState.State.Disconnected)
                         RefreshSubscriptions.IsEnabled = true;
                     else
                         RefreshSubsTooltipImage.Visibility = Visibility.Visible;

@@ -79,11 +79,11 @@ namespace JallaLor.Windows
 
                 if (ProgramState.CurrentMainArea.VPNType.SelectedIndex == 0 ||
                     ProgramState.CurrentMainArea.VPNType.SelectedIndex == 1)
-                    portService = PortService.OpenVpn;
+                    portService = PortService.PptpL2Tp;
                 else
-                    portService = PortService.Wireguard;
+                    portService = PortService.OpenVpn;
 
-                var connectionProtocol = ProtocolCombo.SelectedIndex == 0 ? PortType.TCP : PortType.UDP;
+                var connectionProtocol = ProtocolCombo.SelectedIndex == 0 ? PortType.Tcp : PortType.Udp;
                 if (ApiComm.CurrentSubscriptionData.Ports != null)
                     await ApiComm.AddPortsAsync(ApiComm.CurrentSubscriptionData.Subscription.Id,
                         int.Parse(RemotePortText.Text), int.Parse(LocalPortText.Text), portService, connectionProtocol);
