@@ -74,7 +74,7 @@ namespace JallaLor.Updater
             }
             if (!isNewInstance)
             {
-                MessageBox.Show(Resources.MessageBoxProgramAlreadyRunning, Resources.MessageBoxTitleWarning, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxProgramAlreadyRunning, JallaLor.Updater.Properties.Resources.MessageBoxTitleWarning, MessageBoxButton.OK, MessageBoxImage.Warning);
                 _mutex.Dispose();
                 // The return stops the version check from running for a duplicate instance.
                 Current.Dispatcher.InvokeShutdown();
@@ -122,7 +122,7 @@ namespace JallaLor.Updater
             }
             catch
             {
-                MessageBox.Show(Resources.MessageBoxSomethingWrongCheckConnection, Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxSomethingWrongCheckConnection, JallaLor.Updater.Properties.Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 // Any download failure ends the process at once with exit code 0.
                 Environment.Exit(0);
             }
@@ -134,14 +134,14 @@ namespace JallaLor.Updater
             }
             catch
             {
-                MessageBox.Show(Resources.MessageBoxCantReadFile, Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxCantReadFile, JallaLor.Updater.Properties.Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(0);
             }
 
             // Exact string equality, without trimming, decides that no update is needed.
             if (availableVersionOnServer == currentVersion)
             {
-                MessageBox.Show(Resources.MessageBoxVersionIsUpToDate, Resources.MessageBoxTitleWarning, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxVersionIsUpToDate, JallaLor.Updater.Properties.Resources.MessageBoxTitleWarning, MessageBoxButton.OK, MessageBoxImage.Warning);
                 Environment.Exit(0);
             }
             else if (availableVersionOnServer == "" || currentVersion == "")
@@ -150,11 +150,11 @@ namespace JallaLor.Updater
                 // exit.
                 if (currentVersion == "error" || currentVersion == "")
                 {
-                    MessageBox.Show(Resources.MessageBoxCantReadFile, Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxCantReadFile, JallaLor.Updater.Properties.Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 if (availableVersionOnServer == "error" || availableVersionOnServer == "")
                 {
-                    MessageBox.Show(Resources.MessageBoxSomethingWrongCheckConnection, Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxSomethingWrongCheckConnection, JallaLor.Updater.Properties.Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 Environment.Exit(0);
             }
@@ -166,7 +166,7 @@ namespace JallaLor.Updater
                 {
                     // No running client means the updater was started on its own, so the user must
                     // answer Yes before MainWindow opens.
-                    if (MessageBox.Show(Resources.MessageBoxUpdateNotFromApp, Resources.MessageBoxTitleWarning, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                    if (MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxUpdateNotFromApp, JallaLor.Updater.Properties.Resources.MessageBoxTitleWarning, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                     {
                         MainWindow ConfirmedUpdate = new MainWindow(language);
                         ConfirmedUpdate.Show();
@@ -180,7 +180,7 @@ namespace JallaLor.Updater
 
                 // The client is still running, so the user is told to close it and the updater
                 // shuts down without updating.
-                MessageBox.Show(Resources.MessageBoxCloseApplication, Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxCloseApplication, JallaLor.Updater.Properties.Resources.MessageBoxTitleError, MessageBoxButton.OK, MessageBoxImage.Error);
                 Current.Dispatcher.InvokeShutdown();
             }
         }

@@ -447,13 +447,13 @@ public partial class MainArea : UserControl
             case 1:
                 Program.Log("VPN type selection changed. Current VPN type - L2TP");
                 break;
-            case 3:
+            case 2:
                 Program.Log("VPN type selection changed. Current VPN type - OpenVPN");
                 break;
-            case 4:
+            case 3:
                 Program.Log("VPN type selection changed. Current VPN type - StealthVPN");
                 break;
-            case 5:
+            case 4:
                 Program.Log("VPN type selection changed. Current VPN type - IKEv2");
                 break;
         }
