@@ -257,7 +257,7 @@ namespace JallaLor.Core.Vpn
                 throw new ArgumentException("Must be of valid subclass", nameof(connectionParams));
             }
 
-            return Task.Run(() =>
+            return Task.Run<VpnConnection>(() =>
             {
                 var path = RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User);
                 RasHandle handle = null;
@@ -317,7 +317,7 @@ namespace JallaLor.Core.Vpn
                             var i = 0;
                             try
                             {
-                                i = int.Parse(_rasEntryName.Substring(10));
+                                i = int.Parse(_rasEntryName.Substring(9));
                             }
                             catch
                             {

@@ -8,6 +8,8 @@ namespace JallaLor.Core.Wfp
         public static uint FWP_ACTION_BLOCK = (0x00000001 | FWP_ACTION_FLAG_TERMINATING);
         public static uint FWP_ACTION_PERMIT = (0x00000002 | FWP_ACTION_FLAG_TERMINATING);
         public static uint FWPM_SESSION_FLAG_DYNAMIC = 0x00000001;
+        public static uint ERROR_SUCCESS = 0;
+        public static uint RPC_C_AUTHN_WINNT = 10;
 
         public static Guid FWPM_LAYER_ALE_AUTH_CONNECT_V4 =
             new Guid(0xc38d57d1, 0x05a7, 0x4c33, 0x90, 0x4f, 0x7f, 0xbc, 0xee, 0xe6, 0x0e, 0x82);
