@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using JallaLor.Core.Domain;
 using JallaLor.Core.WebApi;
+using JallaLor.Logic;
 using JallaLor.Stubs.Api;
 using Xunit;
 
@@ -68,6 +69,20 @@ namespace JallaLor.Tests
         }
 
         [Fact]
+        public async Task AppSignIn_ThroughApiComm_LoadsSubscriptionsAndTheirData()
+        {
+            // ApiComm points the client back at the product's host after each success, so each call gets the stand-in
+            Program.JallaLorApi = Api();
+            Assert.True(await ApiComm.LoadAllSubscriptionsAsync());
+            Program.JallaLorApi = Api();
+            ApiComm.SubscriptionsList.Clear();
+            Assert.True(await ApiComm.LoadSubscriptionAsync(102));
+
+            Assert.Equal(new long[] { 101, 102 }, ApiComm.Subscriptions.Select(s => s.Id));
+            Assert.Equal(102, ApiComm.SubscriptionsList[102].Subscription.Id);
+        }
+
+        [Fact]
         public async Task Ports_AddListDelete_DuplicateIs14_UnknownDeleteIs21()
         {
             var port = await Api().PortAddAsync(101, PortType.Udp, PortService.OpenVpn, 5000, 50000);
@@ -106,15 +121,17 @@ namespace JallaLor.Tests
         }
 
         [Fact]
-        public async Task ActionsAndLogOut_ReachTheServer()
+        public async Task ActionsLogOutAndFeedback_ReachTheServer()
         {
             await Api().ClientActionConnect("1.1.1");
             await Api().ClientActionDisconnect("1.1.1");
             await Api().ClientLogOut("1.1.1");
+            await Api().FeedbackSendAsync("It works", "log lines");
 
-            Assert.Equal(new[] { "connect", "disconnect", null },
+            Assert.Equal(new[] { "connect", "disconnect", null, null },
                 _server.Records.Select(r => (string)r["body"]["action"]));
             Assert.Equal("client/logout", (string)_server.Records[2]["call"]);
+            Assert.Equal("log lines", (string)_server.Records[3]["body"]["log"]);
         }
 
         [Fact]

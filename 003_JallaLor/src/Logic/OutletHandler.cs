@@ -20,13 +20,13 @@ namespace JallaLor.Logic
         private static readonly int[] PeriodMinutes = {10, 20, 30, 60, 120, 180};
 
         //Period of the auto switch combo item; null when none is chosen
-        public static TimeSpan? SwitchPeriod(int index)
+        internal static TimeSpan? SwitchPeriod(int index)
         {
             return index >= 0 && index < PeriodMinutes.Length ? TimeSpan.FromMinutes(PeriodMinutes[index]) : (TimeSpan?) null;
         }
 
         //The next index after current, round the list, that isUsable accepts; -1 when there is none
-        public static int NextIndex(int current, int count, Func<int, bool> isUsable)
+        internal static int NextIndex(int current, int count, Func<int, bool> isUsable)
         {
             for (var i = 1; i < count; i++)
             {

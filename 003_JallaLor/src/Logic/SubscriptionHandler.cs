@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Threading;
 using JallaLor.Core.Domain;
 using static JallaLor.Core.WebApi.JallaLorApiConnector;
 
@@ -8,25 +6,17 @@ namespace JallaLor.Logic
 {
     public static class SubscriptionHandler
     {
-        //Read before reconnecting: an expired subscription is not reconnected
+        //Read before connecting and reconnecting: an expired subscription is not connected
         public static bool IsExpired;
         //Last loaded subscriptions, put back when refreshing fails
         public static List<Subscription> SubscriptionsOld = new List<Subscription>();
         public static Dictionary<long, SubscriptionGetData> SubscriptionsListOld = new Dictionary<long, SubscriptionGetData>();
-        private static Timer _expiryTimer;
 
+        //The server's flag decides: the personal area still offers a subscription some hours past its Expires
         public static void SubscriptionManager()
         {
-            var subscription = ApiComm.CurrentSubscription;
-            IsExpired = subscription.IsExpired || subscription.Expires <= DateTime.UtcNow;
-            Program.Log("Subscription expires " + subscription.Expires + ", expired: " + IsExpired);
-            _expiryTimer?.Dispose();
-            _expiryTimer = new Timer(_ =>
-            {
-                if (IsExpired || subscription.Expires > DateTime.UtcNow) return;
-                IsExpired = true;
-                Program.Log("Subscription has expired");
-            }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
+            IsExpired = ApiComm.CurrentSubscription.IsExpired;
+            Program.Log("Subscription expires " + ApiComm.CurrentSubscription.Expires + ", expired: " + IsExpired);
         }
     }
 }
