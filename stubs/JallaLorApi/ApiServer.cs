@@ -37,7 +37,8 @@ namespace JallaLor.Stubs.Api
 
         public void Start(string prefix)
         {
-            _basePath = new Uri(prefix).AbsolutePath;
+            // The path after the host, which may be a wildcard (+ or *) that Uri does not parse
+            _basePath = prefix.Substring(prefix.IndexOf('/', prefix.IndexOf("//") + 2));
             _listener.Prefixes.Add(prefix);
             _listener.Start();
             Task.Run(Listen);
