@@ -126,7 +126,8 @@ namespace JallaLor.Tests
             await Api().ClientActionConnect("1.1.1");
             await Api().ClientActionDisconnect("1.1.1");
             await Api().ClientLogOut("1.1.1");
-            await Api().FeedbackSendAsync("It works", "log lines");
+            Program.JallaLorApi = Api();
+            Assert.True(await ApiComm.FeedbackSendAsync("It works", "log lines"));
 
             Assert.Equal(new[] { "connect", "disconnect", null, null },
                 _server.Records.Select(r => (string)r["body"]["action"]));

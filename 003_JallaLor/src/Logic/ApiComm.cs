@@ -593,6 +593,44 @@ namespace JallaLor.Logic
             }
         }
 
+        public static async Task<bool> FeedbackSendAsync(string message, string log, int currentTry = 0, bool switchToHttp = false)
+        {
+            var sVpnApi = Program.JallaLorApi;
+            if (sVpnApi is null) return false;
+            try
+            {
+                Program.Log("FeedbackSend API request");
+                await sVpnApi.FeedbackSendAsync(message, log);
+                Program.Log("FeedbackSend API success");
+                SetBaseUrlHttps();
+                return true;
+            }
+            catch (Exception e)
+            {
+                if (currentTry < 3 && !switchToHttp)
+                {
+                    currentTry++;
+                    return await FeedbackSendAsync(message, log, currentTry);
+                }
+
+                if (!switchToHttp)
+                {
+                    SetBaseUrlHttp();
+                    return await FeedbackSendAsync(message, log, switchToHttp: true);
+                }
+
+                if (currentTry < 3)
+                {
+                    currentTry++;
+                    return await FeedbackSendAsync(message, log, currentTry, true);
+                }
+
+                Program.Log("FeedbackSend API error", e);
+                SetBaseUrlHttps();
+                return false;
+            }
+        }
+
         public static T GetById<T>(IList<T> items, long id) where T : CoreObject
         {
             foreach (var item in items)

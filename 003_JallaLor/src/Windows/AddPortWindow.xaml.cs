@@ -33,7 +33,6 @@ namespace JallaLor.Windows
         {
             Program.Log("Add port apply button clicked");
             ApplyButton.IsEnabled = false;
-            ProgramState.CurrentMainWindow.DisableTrayElements(true, true, true, true, true, true, true, true);
             if (ApiComm.CurrentSubscriptionData.TariffPackage.ForwardedPortsCount >
                 ProgramState.CurrentPortForwardingArea.RowIndex / 2)
             {
@@ -74,6 +73,8 @@ namespace JallaLor.Windows
                     ApplyButton.IsEnabled = true;
                     return;
                 }
+
+                ProgramState.CurrentMainWindow.DisableTrayElements(true, true, true, true, true, true, true, true);
 
                 PortService portService;
 

@@ -33,19 +33,23 @@ namespace JallaLor.Windows
                 // Today's log, as LogBuilder writes it
                 var log = File.ReadAllText(ProgramState.ProgramPath + "\\logs\\log" +
                                            DateTime.Now.ToString("[dd.MM.yyyy]") + ".txt");
-                await Program.JallaLorApi.FeedbackSendAsync(FeedbackText.Text, log);
-                Program.Log("Feedback sent");
-                MessageBox.Show(Properties.Resources.MessageBoxReportSuccessfullySent, Properties.Resources.Information,
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                Close();
+                if (await ApiComm.FeedbackSendAsync(FeedbackText.Text, log))
+                {
+                    Program.Log("Feedback sent");
+                    MessageBox.Show(Properties.Resources.MessageBoxReportSuccessfullySent,
+                        Properties.Resources.Information, MessageBoxButton.OK, MessageBoxImage.Information);
+                    Close();
+                    return;
+                }
             }
             catch (Exception exception)
             {
-                Program.Log("Feedback sending error", exception);
-                MessageBox.Show(Properties.Resources.MessageBoxSomethingWentWrongTryLater, Properties.Resources.Error,
-                    MessageBoxButton.OK, MessageBoxImage.Error);
-                SendButton.IsEnabled = true;
+                Program.Log("Feedback log reading error", exception);
             }
+
+            MessageBox.Show(Properties.Resources.MessageBoxSomethingWentWrongTryLater, Properties.Resources.Error,
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            SendButton.IsEnabled = true;
         }
     }
 }

@@ -28,6 +28,8 @@ namespace JallaLor.Windows
             // The tray icon must exist before the first balloon, even when the window starts hidden
             TaskbarIcon.ForceCreate(false);
             Program.Log("Main window start initializing");
+            // The kill switch and LAN filters need the internet interface before any connection
+            RouteChangeState.GetRouteTableOnStart();
 
             // PersonalArea selects the subscription, which fills MainArea and the tray menus
             ProgramState.CurrentMainArea = new MainArea();
