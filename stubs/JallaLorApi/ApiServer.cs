@@ -111,8 +111,6 @@ namespace JallaLor.Stubs.Api
                     return Ok(new JObject { ["ip"] = remote.Address.ToString() });
                 case "stealth/ports":
                     return Ok(_store["stealthPorts"]);
-                case "data/plans":
-                    return Ok(new JObject { ["plans"] = _store["plans"], ["packages"] = _store["packages"] });
                 case "subscription/getAll":
                     return Ok(new JArray(_store["subscriptions"].Where(s => Same(s["clientId"], clientId))));
             }

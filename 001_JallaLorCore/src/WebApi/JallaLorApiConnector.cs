@@ -46,8 +46,6 @@ namespace JallaLor.Core.WebApi
 
         public class DataPlansData
         {
-            public IList<TariffPlan> Plans { get; set; }
-            public IList<TariffPackage> Packages { get; set; }
         }
 
         public Task<string> DataUpdateUrlAsync()
