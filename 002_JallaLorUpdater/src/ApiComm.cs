@@ -42,10 +42,11 @@ namespace JallaLor.Updater
             }
         }
 
+        //The retries after the first round stay on https: a network that blocks https gets nothing in clear
         private static void SetBaseUrlHttp()
         {
             JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
-                new Uri("http://" + _apiAddress + "/api/v1/"),
+                new Uri("https://" + _apiAddress + "/api/v1/"),
                 "",
                 "");
 

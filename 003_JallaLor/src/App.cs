@@ -184,6 +184,7 @@ namespace JallaLor
                 {
                     MessageBox.Show(JallaLor.Properties.Resources.MessageBoxCreatingConfigError, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                     Current.Dispatcher.InvokeShutdown();
+                    return;
                 }
             }
             if (!Directory.Exists(directoryName + "\\logs"))

@@ -1,7 +1,8 @@
 /*
  * P/Invoke declarations for the Windows Filtering Platform and IP Helper. A session opens an
  * engine handle, adds a sublayer and filters through it, deletes filters by id and closes the
- * handle. Each call returns a status code that is zero on success.
+ * handle; FwpmFreeMemory0 frees what WFP allocated for the caller. Each other call returns a
+ * status code that is zero on success.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -39,7 +40,7 @@ namespace JallaLor.Core.Wfp
 			[In] IntPtr engineHandle,
 			[In] ref Fwpmtypes.FWPM_FILTER0_ filter,
 			[In] IntPtr sd,
-			ref IntPtr id);
+			ref ulong id);
 
 		[DllImport("FWPUClnt.dll")]
 		public static extern uint FwpmFilterDeleteById0(
@@ -50,6 +51,9 @@ namespace JallaLor.Core.Wfp
 		public static extern uint FwpmGetAppIdFromFileName0(
 			[MarshalAs(UnmanagedType.LPWStr), In]string fileName,
 			ref IntPtr appId);
+
+		[DllImport("FWPUClnt.dll")]
+		public static extern void FwpmFreeMemory0(ref IntPtr p);
 
 		[DllImport("Iphlpapi.dll")]
 		public static extern uint ConvertInterfaceIndexToLuid([In] uint InterfaceIndex, ref UInt64 InterfaceLuid);

@@ -71,10 +71,11 @@ namespace JallaLor.Logic
             }
         }
 
+        //The retries after the first round stay on https: a network that blocks https gets nothing in clear
         private static void SetBaseUrlHttp()
         {
             Program.JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
-                new Uri("http://" + _apiAddress + "/api/v1/"),
+                new Uri("https://" + _apiAddress + "/api/v1/"),
                 Program.JallaLorApi.ConnectionParams.UnsecureLogin(),
                 Program.JallaLorApi.ConnectionParams.UnsecurePassword());
             Program.JallaLorApi = new JallaLorApiConnector(Program.JallaLorApiConnectionParams);
@@ -99,6 +100,7 @@ namespace JallaLor.Logic
                 var task = sVpnApi.ClientLogOut("1.1.1");
                 var completedTask = await Task.WhenAny(task, Task.Delay(10000));
                 if (completedTask != task) throw new Exception();
+                await task;
                 Program.Log("ClientLogOut API success");
                 SetBaseUrlHttps();
             }
@@ -490,6 +492,7 @@ namespace JallaLor.Logic
                 var task = sVpnApi.ClientActionConnect("1.1.1");
                 var completedTask = await Task.WhenAny(task, Task.Delay(10000));
                 if (completedTask != task) throw new Exception();
+                await task;
                 Program.Log("ClientActionConnect API success");
                 SetBaseUrlHttps();
             }
@@ -529,6 +532,7 @@ namespace JallaLor.Logic
                 var task = sVpnApi.ClientActionDisconnect("1.1.1");
                 var completedTask = await Task.WhenAny(task, Task.Delay(10000));
                 if (completedTask != task) throw new Exception();
+                await task;
                 Program.Log("ClientActionDisconnect API success");
                 SetBaseUrlHttps();
             }

@@ -6,7 +6,7 @@ namespace JallaLor.Logic
 	{
 		public static string FlushDns()
 		{
-			Process process = new Process
+			using Process process = new Process
 			{
 				StartInfo =
 				{
@@ -26,7 +26,7 @@ namespace JallaLor.Logic
 
 		public static void ClearArpCache()
 		{
-			Process process = new Process
+			using Process process = new Process
 			{
 				StartInfo =
 				{

@@ -9,7 +9,7 @@ namespace JallaLor.Logic
     public static bool NoTapDriver;
     public static void EnableTap()
     {
-      var enableTap = new Process();
+      using var enableTap = new Process();
       if (!Environment.Is64BitOperatingSystem)
       {
         enableTap.StartInfo.FileName = ProgramState.ProgramPath + "\\utils\\devcon\\x86\\devcon.exe";
@@ -29,7 +29,7 @@ namespace JallaLor.Logic
       var commandResult = enableTap.StandardOutput.ReadToEnd();
       if (commandResult.Contains("matching device(s) found"))
       {
-        var nameLength = commandResult.Substring(0, 15);
+        var nameLength = commandResult.Split(':')[0].Trim();
         enableTap.StartInfo.Arguments = "status \"@\"" + nameLength + "\"";
         enableTap.Start();
         commandResult = enableTap.StandardOutput.ReadToEnd();
@@ -37,6 +37,7 @@ namespace JallaLor.Logic
         {
           enableTap.StartInfo.Arguments = "enable \"@\"" + nameLength + "\"";
           enableTap.Start();
+          enableTap.WaitForExit();
         }
         NoTapDriver = false;
         return;

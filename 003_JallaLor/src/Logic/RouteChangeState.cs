@@ -25,7 +25,7 @@ namespace JallaLor.Logic
       _routeActiveTableOnStart = new List<string>();
       _routePersistentTableOnStart = new List<string>();
 
-      var routeGetter = new Process()
+      using var routeGetter = new Process()
       {
         StartInfo =
         {
@@ -117,7 +117,7 @@ namespace JallaLor.Logic
 
     public static void AddRouteToServer()
     {
-      Process routeChanger = new Process()
+      using Process routeChanger = new Process()
       {
         StartInfo =
         {
@@ -149,7 +149,7 @@ namespace JallaLor.Logic
       {
         ApiComm.GetApiAltAddress();
       }
-      Process routeAPI = new Process()
+      using Process routeAPI = new Process()
       {
         StartInfo =
         {
@@ -161,7 +161,7 @@ namespace JallaLor.Logic
       };
       Program.Log("Is PPP already connected: " + Ppp.IsNonJallaLorAlreadyConnected 
         + ", Is all routes On-link: " + _isAllOnLink, null);
-      if (!Ppp.IsNonJallaLorAlreadyConnected || _isAllOnLink)
+      if (!Ppp.IsNonJallaLorAlreadyConnected && !_isAllOnLink)
       {
         routeAPI.StartInfo.Arguments = "add " + ApiComm.ApiAltAddress + " mask 255.255.255.255 " + _internetGateway;
         Program.Log(routeAPI.StartInfo.Arguments, null);  
@@ -177,7 +177,7 @@ namespace JallaLor.Logic
 
     public static void DeleteRouteToApi()
     {
-      Process routeAPI = new Process()
+      using Process routeAPI = new Process()
       {
           StartInfo =
         {
@@ -194,7 +194,7 @@ namespace JallaLor.Logic
 
     public static void DeleteRouteToServer()
     {
-      Process routeChanger = new Process()
+      using Process routeChanger = new Process()
       {
           StartInfo =
         {

@@ -14,10 +14,10 @@ namespace JallaLor.Logic
             public bool IsEnabled { get; set; }
         }
 
-        //Indexes of the chosen servers in the combos
+        //Indexes of the chosen servers in the subscription's Servers (a double VPN's incoming combo shows InputServers)
         public static int IncomingId;
         public static int OutgoingId;
-        //Combo index -> server id
+        //Index in Servers -> server id
         public static Dictionary<int, long> ServersList = new Dictionary<int, long>();
         public static List<ServerData> IncomingServerDataList = new List<ServerData>();
         public static List<ServerData> OutgoingServerDataList = new List<ServerData>();

@@ -140,7 +140,7 @@ namespace JallaLor.Logic
                         {
                             Program.Log("Error while trying to get internet interface ip");
                             InternetInterfaceAddress = _interfaceInfo.GetIPProperties().UnicastAddresses.FirstOrDefault()
-                                ?.ToString();
+                                ?.Address.ToString();
                         }
 
                         if (!_interfaceInfo.Description.Contains("TAP") && !_interfaceInfo.Description.Contains("JALLALOR")) InternetInterfaceIndex = _currentInterfaceIndex;
@@ -229,7 +229,7 @@ namespace JallaLor.Logic
             {
                 try
                 {
-                    var addTap = new Process
+                    using var addTap = new Process
                     {
                         StartInfo =
                         {

@@ -53,6 +53,7 @@ static class Wfp
 
         //Open WFP engine with predefined settings
         uint openEngine = NativeMethods.FwpmEngineOpen0(null, Fwpmu.RPC_C_AUTHN_WINNT, IntPtr.Zero, sessionp, ref _engineHandle);
+        Marshal.FreeHGlobal(sessionp);
 
         if (openEngine == Fwpmu.ERROR_SUCCESS)
         {
@@ -201,7 +202,7 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _allowDnsId = (ulong)filterIdp;
@@ -279,7 +280,7 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _allowDnsIdInbound = (ulong)filterIdp;
@@ -353,7 +354,7 @@ static class Wfp
         filter.action.type = Fwpmu.FWP_ACTION_BLOCK; //Blocking this connection
         filter.flags = Fwpmtypes.FWPM_FILTER_FLAG_CLEAR_ACTION_RIGHT; //We are blocking dns so it cannot be overritten by PERMIT filter
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _blockDnsId = (ulong)filterIdp;
@@ -429,7 +430,7 @@ static class Wfp
         filter.action.type = Fwpmu.FWP_ACTION_BLOCK; //Blocking this connection
         filter.flags = Fwpmtypes.FWPM_FILTER_FLAG_CLEAR_ACTION_RIGHT; //We are blocking dns so it cannot be overritten by PERMIT filter
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _blockDnsIdInbound = (ulong)filterIdp;
@@ -576,12 +577,13 @@ static class Wfp
         filter.action.type = Fwpmu.FWP_ACTION_BLOCK; //Blocking this connection
         filter.flags = Fwpmtypes.FWPM_FILTER_FLAG_CLEAR_ACTION_RIGHT; //We are blocking traffic so it cannot be overritten by PERMIT filter
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _outboundId = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        NativeMethods.FwpmFreeMemory0(ref appId);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -658,12 +660,13 @@ static class Wfp
         filter.action.type = Fwpmu.FWP_ACTION_BLOCK; //Blocking this connection
         filter.flags = Fwpmtypes.FWPM_FILTER_FLAG_CLEAR_ACTION_RIGHT; //We are blocking traffic so it cannot be overritten by PERMIT filter
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _inboundId = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        NativeMethods.FwpmFreeMemory0(ref appId);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -707,7 +710,7 @@ static class Wfp
     {
         if (_lanInbound != 0 || _lan != 0)
         {
-            if (DeleteUnblockLanInboundFilter() && DeleteUnblockLanFilter())
+            if ((_lanInbound == 0 || DeleteUnblockLanInboundFilter()) && (_lan == 0 || DeleteUnblockLanFilter()))
                 return true;
             else
                 return false;
@@ -757,12 +760,13 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _lan = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -832,12 +836,13 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _lanInbound = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -922,12 +927,13 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _allowToServer = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -998,12 +1004,13 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting this connection
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _allowToServerInbound = (ulong)filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
+        Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
 
         if (addFilter == Fwpmu.ERROR_SUCCESS)
         {
@@ -1087,7 +1094,7 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting dhcp
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _unDhcpId = (ulong)filterIdp;
@@ -1171,7 +1178,7 @@ static class Wfp
         filter.filterCondition = filterCondition;
         filter.action.type = Fwpmu.FWP_ACTION_PERMIT; //Permiting dhcp
         filter.Union.rawContext = 0;
-        IntPtr filterIdp = IntPtr.Zero; // Because of WFP writes here filter id, IntPtr.Zero is needed
+        ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
         _unDhcpInboundId = (ulong)filterIdp;

@@ -121,6 +121,7 @@ public partial class MainArea : UserControl
                 if (!ProgramState.EnterSleepDisableVpn && CurrentState == ProgramState.State.MainMenu &&
                     _stateBeforeSleep != ProgramState.State.MainMenu)
                     ConnectButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                _stateBeforeSleep = ProgramState.State.MainMenu;
                 break;
         }
     }
@@ -198,11 +199,11 @@ public partial class MainArea : UserControl
         }
 
         IncomingCombo.ItemsSource = (IEnumerable) ServerHandler.IncomingServerDataList;
-        if (num2 == 0 && !ApiComm.CurrentSubscriptionData.InputServers[0].IsActive)
+        if (num2 == 0 && !servers[0].IsActive)
         {
-            for (int index = 1; index < ApiComm.CurrentSubscriptionData.InputServers.Count; ++index)
+            for (int index = 1; index < servers.Count; ++index)
             {
-                if (ApiComm.CurrentSubscriptionData.InputServers[index].IsActive)
+                if (servers[index].IsActive)
                 {
                     num2 = index;
                     break;
@@ -220,7 +221,8 @@ public partial class MainArea : UserControl
         }
 
         IncomingCombo.SelectedIndex = num2;
-        ServerHandler.IncomingId = IncomingCombo.SelectedIndex;
+        ServerHandler.IncomingId = ApiComm.CurrentSubscriptionData.Servers.IndexOf(
+            ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, servers[num2].Id));
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             return;
         ServerHandler.OutgoingId = IncomingCombo.SelectedIndex;
@@ -335,7 +337,10 @@ public partial class MainArea : UserControl
                 incomingServerMenu.Background.Opacity = 0.5;
             }
 
-            ServerHandler.IncomingId = IncomingCombo.SelectedIndex;
+            ServerHandler.IncomingId = ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable
+                ? ApiComm.CurrentSubscriptionData.Servers.IndexOf(ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers,
+                    ApiComm.CurrentSubscriptionData.InputServers[IncomingCombo.SelectedIndex].Id))
+                : IncomingCombo.SelectedIndex;
             if (!ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             {
                 ServerHandler.OutgoingId = IncomingCombo.SelectedIndex;
@@ -678,6 +683,7 @@ public partial class MainArea : UserControl
         }
         else if (!ApiComm.CurrentSubscriptionData.TariffPlan.IsOpenVpnAvailable && VPNType.Items.Count > 2)
         {
+            VPNType.Items.RemoveAt(2);
             VPNType.Items.RemoveAt(2);
             VPNType.Items.RemoveAt(2);
         }
@@ -1073,12 +1079,13 @@ public partial class MainArea : UserControl
     public async void StateDisconnecting()
     {
         Program.Log("State disconnecting");
+        var previousState = CurrentState;
         CurrentState = ProgramState.State.Disconnecting;
         ConnectLoadingSpinner.Visibility = Visibility.Visible;
         ConnectButton.Content = Properties.Resources.Disconnecting;
         DisableEverything();
-        if (CurrentState != ProgramState.State.MainMenu && CurrentState != ProgramState.State.Connecting &&
-            CurrentState != ProgramState.State.TryingConnect)
+        if (previousState != ProgramState.State.MainMenu && previousState != ProgramState.State.Connecting &&
+            previousState != ProgramState.State.TryingConnect)
             await ApiComm.ClientActionDisconnectAsync();
     }
 

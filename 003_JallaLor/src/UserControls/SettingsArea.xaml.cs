@@ -681,6 +681,7 @@ namespace JallaLor.UserControls
                             Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 
                         DisableSleepActiveVpn.IsChecked = false;
+                        ProgramState.DisableSleepActiveVpn = false;
                     }
             }
             else
@@ -693,6 +694,7 @@ namespace JallaLor.UserControls
                             Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
 
                         DisableSleepActiveVpn.IsChecked = true;
+                        ProgramState.DisableSleepActiveVpn = true;
                     }
             }
 

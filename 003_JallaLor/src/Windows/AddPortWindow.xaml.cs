@@ -38,7 +38,7 @@ namespace JallaLor.Windows
             {
                 if (RemotePortText.Text.All(char.IsDigit) && RemotePortText.Text != "")
                 {
-                    if (int.Parse(RemotePortText.Text) < 2049 || int.Parse(RemotePortText.Text) > 65536)
+                    if (!int.TryParse(RemotePortText.Text, out var remotePort) || remotePort < 2049 || remotePort > 65535)
                     {
                         Program.Log("Remote port out of range");
                         MessageBox.Show(Properties.Resources.MessageBoxRemotePortRangeError, Properties.Resources.Information,
@@ -57,7 +57,7 @@ namespace JallaLor.Windows
 
                 if (LocalPortText.Text.All(char.IsDigit) && LocalPortText.Text != "")
                 {
-                    if (int.Parse(LocalPortText.Text) < 0 || int.Parse(LocalPortText.Text) > 65536)
+                    if (!int.TryParse(LocalPortText.Text, out var localPort) || localPort < 1 || localPort > 65535)
                     {
                         Program.Log("Local port out of range");
                         MessageBox.Show(Properties.Resources.MessageBoxLocalPortRangeError, Properties.Resources.Information,
