@@ -379,8 +379,9 @@ namespace JallaLor.Core.Vpn
                         return null;
                     }
 
-                    return new RasVpnConnection(RasConnection.GetActiveConnections().Where(a => a.Handle == handle)
-                        .ElementAt(0));
+                    var rasConnection = RasConnection.GetActiveConnections().Where(a => a.Handle == handle)
+                        .FirstOrDefault();
+                    return rasConnection == null ? null : new RasVpnConnection(rasConnection);
                 }
             });
         }
