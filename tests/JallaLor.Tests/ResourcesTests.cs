@@ -20,7 +20,7 @@ namespace JallaLor.Tests
         [InlineData(".zh-CN")]
         public void CultureHoldsEveryReadNameAndParsableTexts(string culture)
         {
-            var dir = Path.Combine(SourceFolder(), "..", "..", "003_JallaLor", "src", "Properties");
+            var dir = Path.Combine(SourceFolder(), "..", "..", "JallaLor", "src", "Properties");
             var names = Regex.Matches(File.ReadAllText(Path.Combine(dir, "Resources.Designer.cs")), @"GetString\(""(\w+)""")
                 .Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             var values = XDocument.Load(Path.Combine(dir, "Resources" + culture + ".resx")).Root.Elements("data")
