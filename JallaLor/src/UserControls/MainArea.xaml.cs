@@ -51,9 +51,9 @@ public partial class MainArea : UserControl
 
     internal object GetOutgoingServerValueInvoke(int index)
     {
-        object outgoingServerList = null;
-        this.Dispatcher.Invoke((Action) (() => outgoingServerList = OutgoingCombo.Items.GetItemAt(index)));
-        return outgoingServerList;
+        object outgoingServerValue = null;
+        this.Dispatcher.Invoke((Action) (() => outgoingServerValue = OutgoingCombo.Items.GetItemAt(index)));
+        return outgoingServerValue;
     }
 
     internal ProgramState.State CurrentStateInvoke
@@ -68,7 +68,7 @@ public partial class MainArea : UserControl
         {
             CurrentIP.Text = Properties.Resources.CurrentIp + " " + Ip.IpOnStart;
             ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-            ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+            ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
         });
     }
 
@@ -148,8 +148,8 @@ public partial class MainArea : UserControl
 
     private void ShowIncomingServers()
     {
-        int num1 = 0;
-        int num2 = 0;
+        int serverIndex = 0;
+        int selectedIndex = 0;
         BrushConverter brushConverter = new BrushConverter();
         ServerHandler.ServersList.Clear();
         ServerHandler.IncomingServerDataList.Clear();
@@ -158,7 +158,7 @@ public partial class MainArea : UserControl
         IList<Server> servers = ApiComm.CurrentSubscriptionData.Servers;
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             servers = ApiComm.CurrentSubscriptionData.InputServers;
-        foreach (Server server in (IEnumerable<Server>) servers)
+        foreach (Server server in servers)
         {
             ApiComm.DisplayWrapper<Server> displayWrapper = new ApiComm.DisplayWrapper<Server>(server, Program.GetCurrentLanguageString(server.Name));
             string imagePath = "/JallaLor;component/Images/Flags/" + server.Country + ".png";
@@ -173,39 +173,39 @@ public partial class MainArea : UserControl
             MenuItem menuItem = new MenuItem()
             {
                 HeaderTemplate = (DataTemplate) Resources["serverComboTemplate"],
-                Header = (object) ServerHandler.IncomingServerDataList[num1],
+                Header = ServerHandler.IncomingServerDataList[serverIndex],
                 StaysOpenOnClick = true,
-                Tag = (object) num1
+                Tag = serverIndex
             };
-            ProgramState.CurrentMainWindow.IncomingServerMenu.Items.Add((object) menuItem);
+            ProgramState.CurrentMainWindow.IncomingServerMenu.Items.Add(menuItem);
             if (server.Id == ApiComm.CurrentSubscriptionData.Subscription.IncomingServerId && server.IsActive)
             {
-                num2 = num1;
+                selectedIndex = serverIndex;
                 ProgramState.PreviousIncomingServerMenu =
-                    (MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num1];
-                ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num1]).Background =
+                    (MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[serverIndex];
+                ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[serverIndex]).Background =
                     (Brush) brushConverter.ConvertFrom(Properties.Resources.TrayBackgroundColor);
-                ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num1]).Background.Opacity = 0.5;
+                ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[serverIndex]).Background.Opacity = 0.5;
             }
 
-            ++num1;
+            ++serverIndex;
         }
 
-        num1 = 0;
-        foreach (Server server in (IEnumerable<Server>) ApiComm.CurrentSubscriptionData.Servers)
+        serverIndex = 0;
+        foreach (Server server in ApiComm.CurrentSubscriptionData.Servers)
         {
-            ServerHandler.ServersList.Add(num1, server.Id);
-            ++num1;
+            ServerHandler.ServersList.Add(serverIndex, server.Id);
+            ++serverIndex;
         }
 
-        IncomingCombo.ItemsSource = (IEnumerable) ServerHandler.IncomingServerDataList;
-        if (num2 == 0 && !servers[0].IsActive)
+        IncomingCombo.ItemsSource = ServerHandler.IncomingServerDataList;
+        if (selectedIndex == 0 && !servers[0].IsActive)
         {
             for (int index = 1; index < servers.Count; ++index)
             {
                 if (servers[index].IsActive)
                 {
-                    num2 = index;
+                    selectedIndex = index;
                     break;
                 }
             }
@@ -214,15 +214,15 @@ public partial class MainArea : UserControl
         if (ProgramState.PreviousIncomingServerMenu == null)
         {
             ProgramState.PreviousIncomingServerMenu =
-                (MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num2];
-            ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num2]).Background =
+                (MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[selectedIndex];
+            ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[selectedIndex]).Background =
                 (Brush) brushConverter.ConvertFrom(Properties.Resources.TrayBackgroundColor);
-            ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[num2]).Background.Opacity = 0.5;
+            ((MenuItem) ProgramState.CurrentMainWindow.IncomingServerMenu.Items[selectedIndex]).Background.Opacity = 0.5;
         }
 
-        IncomingCombo.SelectedIndex = num2;
+        IncomingCombo.SelectedIndex = selectedIndex;
         ServerHandler.IncomingId = ApiComm.CurrentSubscriptionData.Servers.IndexOf(
-            ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, servers[num2].Id));
+            ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, servers[selectedIndex].Id));
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             return;
         ServerHandler.OutgoingId = IncomingCombo.SelectedIndex;
@@ -233,25 +233,24 @@ public partial class MainArea : UserControl
 
     private void ShowOutgoingServers()
     {
-        Server server = new Server();
+        Server outgoingServer = new Server();
         BrushConverter brushConverter = new BrushConverter();
         Outlet outlet = ApiComm.GetById(ApiComm.CurrentSubscriptionData.Outlets,
             ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId);
         if (outlet != null)
-            server = ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, outlet.ServerId);
-        if (outlet == null || !server.IsActive)
+            outgoingServer = ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, outlet.ServerId);
+        if (outlet == null || !outgoingServer.IsActive)
         {
-            foreach (Server activeServerInCurrentSubscr in (IEnumerable<Server>)
-                     ApiComm.CurrentSubscriptionData.Servers)
+            foreach (Server activeServerInCurrentSubscr in ApiComm.CurrentSubscriptionData.Servers)
             {
                 if (activeServerInCurrentSubscr.IsActive)
                 {
-                    server = activeServerInCurrentSubscr;
-                    foreach (Outlet outlet1 in (IEnumerable<Outlet>) ApiComm.CurrentSubscriptionData.Outlets)
+                    outgoingServer = activeServerInCurrentSubscr;
+                    foreach (Outlet serverOutlet in ApiComm.CurrentSubscriptionData.Outlets)
                     {
-                        if (outlet1.ServerId == server.Id)
+                        if (serverOutlet.ServerId == outgoingServer.Id)
                         {
-                            ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId = outlet1.Id;
+                            ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId = serverOutlet.Id;
                             break;
                         }
                     }
@@ -264,53 +263,53 @@ public partial class MainArea : UserControl
         ServerHandler.OutgoingServerDataList.Clear();
         ProgramState.CurrentMainWindow.OutgoingServerMenu.Items.Clear();
         OutgoingCombo.ItemsSource = null;
-        int num1 = 0;
-        int index1 = 0;
-        foreach (Server server1 in (IEnumerable<Server>) ApiComm.CurrentSubscriptionData.Servers)
+        int serverIndex = 0;
+        int selectedIndex = 0;
+        foreach (Server server in ApiComm.CurrentSubscriptionData.Servers)
         {
-            ApiComm.DisplayWrapper<Server> displayWrapper = new ApiComm.DisplayWrapper<Server>(server1,
-                Program.GetCurrentLanguageString(server1.Name));
-            string imagePath = "/JallaLor;component/Images/Flags/" + server1.Country + ".png";
-            string host = server1.Host.Split('.')[0];
+            ApiComm.DisplayWrapper<Server> displayWrapper = new ApiComm.DisplayWrapper<Server>(server,
+                Program.GetCurrentLanguageString(server.Name));
+            string imagePath = "/JallaLor;component/Images/Flags/" + server.Country + ".png";
+            string host = server.Host.Split('.')[0];
             ServerHandler.OutgoingServerDataList.Add(new ServerHandler.ServerData()
             {
                 Country = imagePath,
                 Host = host + " —",
                 Name = displayWrapper.ToString(),
-                IsEnabled = server1.IsActive
+                IsEnabled = server.IsActive
             });
             MenuItem menuItem = new MenuItem()
             {
                 HeaderTemplate = (DataTemplate) Resources["serverComboTemplate"],
-                Header = (object) ServerHandler.OutgoingServerDataList[num1],
+                Header = ServerHandler.OutgoingServerDataList[serverIndex],
                 StaysOpenOnClick = true,
-                Tag = (object) num1
+                Tag = serverIndex
             };
-            ProgramState.CurrentMainWindow.OutgoingServerMenu.Items.Add((object) menuItem);
-            if (server1.Id == server.Id && server1.IsActive)
+            ProgramState.CurrentMainWindow.OutgoingServerMenu.Items.Add(menuItem);
+            if (server.Id == outgoingServer.Id && server.IsActive)
             {
-                index1 = num1;
+                selectedIndex = serverIndex;
                 ProgramState.PreviousOutgoingServerMenu =
-                    (MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[num1];
-                ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[num1]).Background =
+                    (MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[serverIndex];
+                ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[serverIndex]).Background =
                     (Brush) brushConverter.ConvertFrom(Properties.Resources.TrayBackgroundColor);
-                ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[num1]).Background.Opacity = 0.5;
+                ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[serverIndex]).Background.Opacity = 0.5;
             }
 
-            ++num1;
+            ++serverIndex;
         }
 
-        OutgoingCombo.ItemsSource = (IEnumerable) ServerHandler.OutgoingServerDataList;
+        OutgoingCombo.ItemsSource = ServerHandler.OutgoingServerDataList;
         if (ProgramState.PreviousOutgoingServerMenu == null)
         {
             ProgramState.PreviousOutgoingServerMenu =
-                (MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[index1];
-            ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[index1]).Background =
+                (MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[selectedIndex];
+            ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[selectedIndex]).Background =
                 (Brush) brushConverter.ConvertFrom(Properties.Resources.TrayBackgroundColor);
-            ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[index1]).Background.Opacity = 0.5;
+            ((MenuItem) ProgramState.CurrentMainWindow.OutgoingServerMenu.Items[selectedIndex]).Background.Opacity = 0.5;
         }
 
-        OutgoingCombo.SelectedIndex = index1;
+        OutgoingCombo.SelectedIndex = selectedIndex;
         ServerHandler.OutgoingId = OutgoingCombo.SelectedIndex;
         if (!_isSubscriptionChanged)
             return;
@@ -840,7 +839,7 @@ public partial class MainArea : UserControl
         {
             CurrentIP.Text = Properties.Resources.CurrentIp + " " + Properties.Resources.LoadingIp;
             ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-            ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+            ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
         });
         if (CurrentState == ProgramState.State.Connected || CurrentState == ProgramState.State.Connecting ||
             CurrentState == ProgramState.State.TryingConnect)
@@ -849,7 +848,7 @@ public partial class MainArea : UserControl
             {
                 CurrentIP.Text = Properties.Resources.CurrentIp + " " + OutletChoose.SelectedItem;
                 ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-                ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+                ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
             });
             return;
         }
@@ -863,7 +862,7 @@ public partial class MainArea : UserControl
                 {
                     CurrentIP.Text = Properties.Resources.CurrentIp + " " + ApiComm.Coordinates.Ip;
                     ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-                    ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+                    ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
                 });
                 return;
             }
@@ -876,7 +875,7 @@ public partial class MainArea : UserControl
                 {
                     CurrentIP.Text = Properties.Resources.CurrentIp + " " + ApiComm.Coordinates.Ip;
                     ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-                    ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+                    ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
                 });
                 return;
             }
@@ -887,7 +886,7 @@ public partial class MainArea : UserControl
             {
                 CurrentIP.Text = Properties.Resources.CurrentIp + " " + ApiComm.Coordinates.Ip;
                 ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-                ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+                ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
             });
             return;
         }
@@ -898,7 +897,7 @@ public partial class MainArea : UserControl
         {
             CurrentIP.Text = Properties.Resources.CurrentIp + " " + ApiComm.Coordinates.Ip;
             ProgramState.CurrentMainWindow.ToolTipCurrentIp.Text = CurrentIP.Text;
-            ProgramState.CurrentMainWindow.IpAddressMenu.Header = (object) CurrentIP.Text;
+            ProgramState.CurrentMainWindow.IpAddressMenu.Header = CurrentIP.Text;
         });
         Logic.Ip.IpOnStart = ApiComm.Coordinates.Ip;
         _previousIp = ApiComm.Coordinates.Ip;
