@@ -439,8 +439,8 @@ public partial class MainArea : UserControl
     {
         if (!_isInitializing && VPNType.SelectedIndex >= 0)
         {
-            string str = (string) ((ComboBoxItem) VPNType.SelectedValue).Content;
-            ProgramState.CurrentMainWindow.ToolTipCurrentVpnType.Text = Properties.Resources.VpnType + ": " + str;
+            string vpnTypeName = (string) ((ComboBoxItem) VPNType.SelectedValue).Content;
+            ProgramState.CurrentMainWindow.ToolTipCurrentVpnType.Text = Properties.Resources.VpnType + ": " + vpnTypeName;
         }
 
         switch (VPNType.SelectedIndex)
@@ -465,14 +465,14 @@ public partial class MainArea : UserControl
 
     private void ShowOutletsTray()
     {
-        MenuItem currentServer = ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable
+        MenuItem serverMenu = ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable
             ? ProgramState.CurrentMainWindow.OutgoingServerMenu
             : ProgramState.CurrentMainWindow.IncomingServerMenu;
 
         // Очищаем все сервера в трее
         if (ProgramState.IsSimpleAppVersion)
         {
-            foreach (var server in currentServer.Items)
+            foreach (var server in serverMenu.Items)
                 ((MenuItem) server).Items.Clear();
             return;
         }
@@ -482,7 +482,7 @@ public partial class MainArea : UserControl
         for (int numServer = 0; numServer < ServerHandler.ServersList.Count; ++numServer)
         {
             int numOutlet = 0;
-            ((MenuItem) currentServer.Items[numServer]).Items.Clear();
+            ((MenuItem) serverMenu.Items[numServer]).Items.Clear();
             foreach (Outlet outlet in OutletHandler.OrderedOutletsList)
             {
                 if (outlet.ServerId != ServerHandler.ServersList[numServer]) continue;
@@ -492,10 +492,10 @@ public partial class MainArea : UserControl
                 {
                     Header = outletWrapper, StaysOpenOnClick = true, Tag = numServer + " " + numOutlet
                 };
-                ((MenuItem) currentServer.Items[numServer]).Items.Add(menuItem);
+                ((MenuItem) serverMenu.Items[numServer]).Items.Add(menuItem);
                 if (outlet.Id == ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId)
                 {
-                    var item = (MenuItem) ((MenuItem) currentServer.Items[numServer]).Items[numOutlet];
+                    var item = (MenuItem) ((MenuItem) serverMenu.Items[numServer]).Items[numOutlet];
                     ProgramState.PreviousOutletMenu = item;
                     item.Background = (Brush) brushConverter.ConvertFrom(Properties.Resources.TrayBackgroundColor);
                     item.Background.Opacity = 0.5;
@@ -508,7 +508,7 @@ public partial class MainArea : UserControl
 
     private void ShowOutlets()
     {
-        int num = 0;
+        int outletIndex = 0;
         BrushConverter brushConverter = new BrushConverter();
         _isChangingFromShowOutlets = true;
         OutletHandler.OutletsList.Clear();
@@ -520,22 +520,22 @@ public partial class MainArea : UserControl
             {
                 ApiComm.DisplayWrapper<Outlet> displayWrapper = new ApiComm.DisplayWrapper<Outlet>(outlet,
                     outlet.Address);
-                OutletChoose.Items.Add((object) displayWrapper);
+                OutletChoose.Items.Add(displayWrapper);
                 MenuItem menuItem = new MenuItem()
                 {
-                    Header = (object) displayWrapper,
+                    Header = displayWrapper,
                     StaysOpenOnClick = true,
-                    Tag = (object) num.ToString()
+                    Tag = outletIndex.ToString()
                 };
-                ProgramState.CurrentMainWindow.OutletMenu.Items.Add((object) menuItem);
-                OutletHandler.OutletsList.Add(num, outlet.Id);
+                ProgramState.CurrentMainWindow.OutletMenu.Items.Add(menuItem);
+                OutletHandler.OutletsList.Add(outletIndex, outlet.Id);
                 if (outlet.Id == ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId)
                 {
-                    OutletChoose.SelectedIndex = num;
+                    OutletChoose.SelectedIndex = outletIndex;
                     OutletHandler.OutletId = OutletChoose.SelectedIndex;
                 }
 
-                ++num;
+                ++outletIndex;
             }
         }
 
@@ -654,15 +654,15 @@ public partial class MainArea : UserControl
 
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsOpenVpnAvailable && VPNType.Items.Count <= 2)
         {
-            ComboBoxItem comboBoxItem1 = new ComboBoxItem();
-            ComboBoxItem comboBoxItem2 = new ComboBoxItem();
-            ComboBoxItem comboBoxItem3 = new ComboBoxItem();
-            comboBoxItem1.Content = "OpenVPN";
-            comboBoxItem2.Content = "StealthVPN";
-            comboBoxItem3.Content = "IKEv2";
-            VPNType.Items.Add(comboBoxItem1);
-            VPNType.Items.Add(comboBoxItem2);
-            VPNType.Items.Add(comboBoxItem3);
+            ComboBoxItem openVpnItem = new ComboBoxItem();
+            ComboBoxItem stealthVpnItem = new ComboBoxItem();
+            ComboBoxItem ikev2Item = new ComboBoxItem();
+            openVpnItem.Content = "OpenVPN";
+            stealthVpnItem.Content = "StealthVPN";
+            ikev2Item.Content = "IKEv2";
+            VPNType.Items.Add(openVpnItem);
+            VPNType.Items.Add(stealthVpnItem);
+            VPNType.Items.Add(ikev2Item);
             VPNType.Items.Refresh();
             switch (configuration.AppSettings.Settings["LastProtocol"].Value)
             {
@@ -1183,8 +1183,8 @@ public partial class MainArea : UserControl
         Program.Log("Current incoming server: " + selectedValue.Host + " " + selectedValue.Name);
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
         {
-            ServerHandler.ServerData selectedValue2 = (ServerHandler.ServerData) OutgoingCombo.SelectedValue;
-            Program.Log("Current outgoing server: " + selectedValue2.Host + " " + selectedValue2.Name);
+            ServerHandler.ServerData outgoingValue = (ServerHandler.ServerData) OutgoingCombo.SelectedValue;
+            Program.Log("Current outgoing server: " + outgoingValue.Host + " " + outgoingValue.Name);
         }
 
         Program.Log("Current outlet: " + OutletChoose.SelectedItem);
