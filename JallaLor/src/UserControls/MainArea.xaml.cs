@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -1321,11 +1320,11 @@ public partial class MainArea : UserControl
             To = new double?(0.0),
             From = new double?(1.0),
             Duration = TimeSpan.FromMilliseconds(100.0),
-            EasingFunction = (IEasingFunction) new QuadraticEase()
+            EasingFunction = new QuadraticEase()
         };
         Storyboard storyboard = new Storyboard()
         {
-            Children = {(Timeline) animation}
+            Children = {animation}
         };
         storyboard.Completed += (EventHandler) ((o, e) =>
         {
@@ -1333,9 +1332,9 @@ public partial class MainArea : UserControl
             SimpleProSwitch.IsEnabled = true;
             if (CurrentState == ProgramState.State.MainMenu) VPNType.SelectedIndex = 2;
         });
-        Storyboard.SetTarget((DependencyObject) storyboard, (DependencyObject) whatYouNeedToHide);
-        Storyboard.SetTargetProperty((DependencyObject) storyboard,
-            new PropertyPath((object) UIElement.OpacityProperty));
+        Storyboard.SetTarget(storyboard, whatYouNeedToHide);
+        Storyboard.SetTargetProperty(storyboard,
+            new PropertyPath(UIElement.OpacityProperty));
         storyboard.Begin();
     }
 
@@ -1348,11 +1347,11 @@ public partial class MainArea : UserControl
             To = new double?(1.0),
             From = new double?(0.0),
             Duration = TimeSpan.FromMilliseconds(100.0),
-            EasingFunction = (IEasingFunction) new QuadraticEase()
+            EasingFunction = new QuadraticEase()
         };
         Storyboard storyboard = new Storyboard()
         {
-            Children = {(Timeline) animation}
+            Children = {animation}
         };
         storyboard.Completed += (EventHandler) ((o, e) =>
         {
@@ -1363,9 +1362,9 @@ public partial class MainArea : UserControl
             OutletChoose.Style = (Style) this.FindResource("DefaultComboBoxStyle");
             VPNType.Style = (Style) this.FindResource("DefaultComboBoxStyle");
         });
-        Storyboard.SetTarget((DependencyObject) storyboard, (DependencyObject) whatYouNeedToResume);
-        Storyboard.SetTargetProperty((DependencyObject) storyboard,
-            new PropertyPath((object) UIElement.OpacityProperty));
+        Storyboard.SetTarget(storyboard, whatYouNeedToResume);
+        Storyboard.SetTargetProperty(storyboard,
+            new PropertyPath(UIElement.OpacityProperty));
         storyboard.Begin();
     }
 }
