@@ -34,11 +34,11 @@ namespace JallaLor.UserControls
 
         public PersonalArea()
         {
-            Initialized += SubscriptionSettings_Initialized;
+            Initialized += PersonalArea_Initialized;
             InitializeComponent();
         }
 
-        private void SubscriptionSettings_Initialized(object sender, EventArgs e)
+        private void PersonalArea_Initialized(object sender, EventArgs e)
         {
             if (ApiComm.SubscriptionsList.Count > 0)
                 ShowSubscriptions();
@@ -68,7 +68,7 @@ namespace JallaLor.UserControls
 
             var doesSubscriptionExist = false;
             var i = 0;
-            long minTariffPlanId = 0;
+            long highestTariffPlanId = 0;
 
             foreach (var subscription in ApiComm.Subscriptions)
                 if (!subscription.IsExpired)
@@ -154,14 +154,14 @@ namespace JallaLor.UserControls
                     if (!doesSubscriptionExist) //if subscription from settings not found, choosing highest tariffPlanId sub 
                         if (i == 0)
                         {
-                            minTariffPlanId =
+                            highestTariffPlanId =
                                 ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id;
                             subscriptionRadioButton.IsChecked = true;
                         }
-                        else if (ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id != minTariffPlanId &&
-                                 ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id > minTariffPlanId)
+                        else if (ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id != highestTariffPlanId &&
+                                 ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id > highestTariffPlanId)
                         {
-                            minTariffPlanId = ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id;
+                            highestTariffPlanId = ApiComm.SubscriptionsList[subscription.Id].TariffPlan.Id;
                             subscriptionRadioButton.IsChecked = true;
                         }
 
@@ -179,7 +179,7 @@ namespace JallaLor.UserControls
 
             var stackPanelWithNoActiveSubs = new StackPanel();
             var noActiveSubsTextBlock = new TextBlock();
-            var logoutTextBox = new TextBlock();
+            var logoutTextBlock = new TextBlock();
 
             var rdRowDefinitionForElements = new RowDefinition {Height = new GridLength(130)};
             ScrollViewerGrid.RowDefinitions.Add(rdRowDefinitionForElements);
@@ -206,12 +206,12 @@ namespace JallaLor.UserControls
                 noActiveSubsTextBlock.Inlines.Add(jallaLorLink);
             }
 
-            stackPanelWithNoActiveSubs.Children.Add(logoutTextBox);
+            stackPanelWithNoActiveSubs.Children.Add(logoutTextBlock);
             {
-                logoutTextBox.Margin = new Thickness(10, 20, 0, 0);
-                logoutTextBox.Text = Properties.Resources.LogOut;
-                logoutTextBox.Style = (Style) FindResource("LinkStyle");
-                logoutTextBox.MouseDown += textLogOut_MouseDown;
+                logoutTextBlock.Margin = new Thickness(10, 20, 0, 0);
+                logoutTextBlock.Text = Properties.Resources.LogOut;
+                logoutTextBlock.Style = (Style) FindResource("LinkStyle");
+                logoutTextBlock.MouseDown += textLogOut_MouseDown;
             }
 
             MainWindow.IsMenuDisabled = false;
@@ -275,13 +275,13 @@ namespace JallaLor.UserControls
                         if (!subscription.IsExpired)
                             tasks.Add(ApiComm.LoadSubscriptionAsync(subscription.Id));
 
-                    var subscriptionResult = await Task.WhenAll(tasks);
+                    var subscriptionLoadResults = await Task.WhenAll(tasks);
 
                     ScrollViewerGrid.RowDefinitions.Clear();
                     _rowIndex = 0;
                     LoadingSubsAnim.Visibility = Visibility.Hidden;
 
-                    if (!subscriptionResult.Contains(false))
+                    if (!subscriptionLoadResults.Contains(false))
                     {
                         if (ApiComm.SubscriptionsList.Count > 0)
                         {
