@@ -818,13 +818,13 @@ namespace JallaLor.UserControls
                         td.RegistrationInfo.Description = "Run JallaLor on boot";
 
                         // Create triggers that fire the task on boot and on logon
-                        var b = new BootTrigger();
-                        b.Delay = TimeSpan.FromSeconds(5);
-                        td.Triggers.Add(b);
+                        var bootTrigger = new BootTrigger();
+                        bootTrigger.Delay = TimeSpan.FromSeconds(5);
+                        td.Triggers.Add(bootTrigger);
 
-                        var t = new LogonTrigger();
-                        t.Delay = TimeSpan.FromSeconds(5);
-                        td.Triggers.Add(t);
+                        var logonTrigger = new LogonTrigger();
+                        logonTrigger.Delay = TimeSpan.FromSeconds(5);
+                        td.Triggers.Add(logonTrigger);
 
                         // Create an action that will launch the app whenever a trigger fires
                         td.Actions.Add(new ExecAction(ProgramState.ProgramPath + "\\JallaLor.exe", null,
