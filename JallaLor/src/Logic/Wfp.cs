@@ -205,7 +205,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _allowDnsId = (ulong)filterIdp;
+        _allowDnsId = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
 
@@ -283,7 +283,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _allowDnsIdInbound = (ulong)filterIdp;
+        _allowDnsIdInbound = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
 
@@ -357,7 +357,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _blockDnsId = (ulong)filterIdp;
+        _blockDnsId = filterIdp;
         IsDnsReturned = false;
 
         Marshal.FreeHGlobal(filterCondition);
@@ -433,7 +433,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _blockDnsIdInbound = (ulong)filterIdp;
+        _blockDnsIdInbound = filterIdp;
         IsDnsReturned = false;
 
         Marshal.FreeHGlobal(filterCondition);
@@ -580,7 +580,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _outboundId = (ulong)filterIdp;
+        _outboundId = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         NativeMethods.FwpmFreeMemory0(ref appId);
@@ -663,7 +663,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
         
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _inboundId = (ulong)filterIdp;
+        _inboundId = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         NativeMethods.FwpmFreeMemory0(ref appId);
@@ -763,7 +763,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _lan = (ulong)filterIdp;
+        _lan = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
@@ -839,7 +839,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _lanInbound = (ulong)filterIdp;
+        _lanInbound = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
@@ -930,7 +930,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _allowToServer = (ulong)filterIdp;
+        _allowToServer = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
@@ -1007,7 +1007,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _allowToServerInbound = (ulong)filterIdp;
+        _allowToServerInbound = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
         Marshal.FreeHGlobal(conditions[0].conditionValue.Union.v4AddrMask);
@@ -1097,7 +1097,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _unDhcpId = (ulong)filterIdp;
+        _unDhcpId = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
 
@@ -1181,7 +1181,7 @@ static class Wfp
         ulong filterIdp = 0; // WFP writes the 64-bit filter id here
 
         uint addFilter = NativeMethods.FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, ref filterIdp);
-        _unDhcpInboundId = (ulong)filterIdp;
+        _unDhcpInboundId = filterIdp;
 
         Marshal.FreeHGlobal(filterCondition);
 
