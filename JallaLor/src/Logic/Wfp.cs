@@ -1219,12 +1219,12 @@ static class Wfp
     /// <summary>
     /// Converts struct to proper pointer to use in WFP functions
     /// </summary>
-    static IntPtr StructToPtr(object obj)
+    static IntPtr StructToPtr(object structure)
     {
-        IntPtr v4AddrAndMask = Marshal.AllocHGlobal(Marshal.SizeOf(obj));
+        IntPtr structPtr = Marshal.AllocHGlobal(Marshal.SizeOf(structure));
 
-        Marshal.StructureToPtr(obj, v4AddrAndMask, false);
+        Marshal.StructureToPtr(structure, structPtr, false);
 
-        return v4AddrAndMask;
+        return structPtr;
     }
 }
