@@ -29,13 +29,13 @@ namespace JallaLor.Logic
       var commandResult = enableTap.StandardOutput.ReadToEnd();
       if (commandResult.Contains("matching device(s) found"))
       {
-        var nameLength = commandResult.Split(':')[0].Trim();
-        enableTap.StartInfo.Arguments = "status \"@\"" + nameLength + "\"";
+        var deviceId = commandResult.Split(':')[0].Trim();
+        enableTap.StartInfo.Arguments = "status \"@\"" + deviceId + "\"";
         enableTap.Start();
         commandResult = enableTap.StandardOutput.ReadToEnd();
         if (commandResult.Contains("Device is disabled"))
         {
-          enableTap.StartInfo.Arguments = "enable \"@\"" + nameLength + "\"";
+          enableTap.StartInfo.Arguments = "enable \"@\"" + deviceId + "\"";
           enableTap.Start();
           enableTap.WaitForExit();
         }
