@@ -28,7 +28,7 @@ namespace JallaLor.Logic
         public static UInt32 InternetInterfaceIndex = 0;
         public static string NetworkPrefix;
 
-        private static readonly IPAddress Ipv4Address = new IPAddress(Ip.IpToHex("8.8.8.8"));
+        private static readonly IPAddress InternetProbeAddress = new IPAddress(Ip.IpToHex("8.8.8.8"));
 
         private static bool _connectionStatus = false;
 
@@ -79,10 +79,10 @@ namespace JallaLor.Logic
             try
             {
                 uint bestIndex;
-                var ipBestIntError = NativeMethods.GetBestInterface(BitConverter.ToUInt32(Ipv4Address.GetAddressBytes(), 0),
+                var bestInterfaceError = NativeMethods.GetBestInterface(BitConverter.ToUInt32(InternetProbeAddress.GetAddressBytes(), 0),
                     out bestIndex);  
 
-                if (ipBestIntError == 0)
+                if (bestInterfaceError == 0)
                 {
                     _interfaceInfo = GetNetworkInterfaceByIndex(bestIndex);
                     _currentInterfaceIndex = bestIndex;
@@ -122,8 +122,8 @@ namespace JallaLor.Logic
                         try
                         {
                             Program.Log("Trying to get internet interface ip");
-                            var totalAddresses = _interfaceInfo.GetIPProperties().UnicastAddresses;
-                            foreach (var ip in totalAddresses)
+                            var unicastAddresses = _interfaceInfo.GetIPProperties().UnicastAddresses;
+                            foreach (var ip in unicastAddresses)
                             {
                                 if (ip.Address.AddressFamily.ToString().Contains("V6"))
                                 {
@@ -217,10 +217,10 @@ namespace JallaLor.Logic
 
             using (reg = reg.OpenSubKey("Software\\TAP-Windows"))
             {
-                var key = reg?.GetValue(null);
-                if (key != null)
+                var pathValue = reg?.GetValue(null);
+                if (pathValue != null)
                 {
-                    tapPath = key as string;
+                    tapPath = pathValue as string;
                     Program.Log("TAP path found: " + tapPath);
                 }
             }
@@ -651,11 +651,11 @@ namespace JallaLor.Logic
                 if (!SslTunnel.IsAlive)
                 {
                     SslTunnel.SslClientStop();
-                    int whileCount = 1;
+                    int attempt = 1;
 
                     do
                     {
-                        Program.Log("SSL tunnel is not alive, current try...: " + whileCount);
+                        Program.Log("SSL tunnel is not alive, current try...: " + attempt);
                         await Task.Delay(5000);
                         Program.Log("Starting SSL thread");
 
@@ -682,7 +682,7 @@ namespace JallaLor.Logic
                             if (j >= 30) break;
                         }
 
-                        whileCount++;
+                        attempt++;
                     } while (!SslTunnel.IsAlive &&
                              MainArea.CurrentMainArea.CurrentStateInvoke == ProgramState.State.TryingReconnect);
 
@@ -706,11 +706,11 @@ namespace JallaLor.Logic
                 if (!SshTunnel.IsAlive)
                 {
                     SshTunnel.KeepAlive = false;
-                    int whileCount = 1;
+                    int attempt = 1;
                     while (!SshTunnel.IsAlive &&
                            MainArea.CurrentMainArea.CurrentStateInvoke == ProgramState.State.TryingReconnect)
                     {
-                        Program.Log("SSH tunnel is not alive, current try...: " + whileCount);
+                        Program.Log("SSH tunnel is not alive, current try...: " + attempt);
                         await Task.Delay(5000);
                         Program.Log("Starting SSH thread");
 
@@ -737,7 +737,7 @@ namespace JallaLor.Logic
                             if (j >= 30) break;
                         }
 
-                        whileCount++;
+                        attempt++;
                     }
 
                     if (SshTunnel.IsSshProcessing ||
@@ -855,14 +855,14 @@ namespace JallaLor.Logic
 
         public static void GetSubnetMask()
         {
-            int[] subnetMask = new int[4];
+            int[] prefixOctets = new int[4];
 
             for (int i = 0; i < 4; i++)
             {
-                subnetMask[i] = _internetInterfaceAddressByte[i] & _internetInterfaceMaskByte[i];
+                prefixOctets[i] = _internetInterfaceAddressByte[i] & _internetInterfaceMaskByte[i];
             }
 
-            NetworkPrefix = string.Join(".", subnetMask);
+            NetworkPrefix = string.Join(".", prefixOctets);
         }
     }
 }
