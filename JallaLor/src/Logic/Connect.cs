@@ -64,11 +64,11 @@ namespace JallaLor.Logic
 
             var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId];
             VpnState.InitActiveVpnConnections();
-            var sameServer = VpnState.Connections.FirstOrDefault(c => c.Host == server.Host || c.Host == server.ExternalIp);
-            if (sameServer != null)
+            var sameServerConnection = VpnState.Connections.FirstOrDefault(c => c.Host == server.Host || c.Host == server.ExternalIp);
+            if (sameServerConnection != null)
             {
-                Program.Log("Already connected to " + server.Host + " through " + sameServer.Name);
-                MessageBox.Show(sameServer.Name.Contains("JALLALOR")
+                Program.Log("Already connected to " + server.Host + " through " + sameServerConnection.Name);
+                MessageBox.Show(sameServerConnection.Name.Contains("JALLALOR")
                         ? Properties.Resources.MessageBoxAlreadyConnectedJallaLor
                         : Properties.Resources.MessageBoxAlreadyConnectedPpp, Properties.Resources.Warning,
                     MessageBoxButton.OK, MessageBoxImage.Warning);
