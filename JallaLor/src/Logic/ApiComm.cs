@@ -106,7 +106,7 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await ClientLogOutAsync(currentTry);
@@ -116,7 +116,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await ClientLogOutAsync(switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await ClientLogOutAsync(currentTry, true);
@@ -150,7 +150,7 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await LoadClientInfoAsync(currentTry);
@@ -160,7 +160,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await LoadClientInfoAsync(switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await LoadClientInfoAsync(currentTry, true);
@@ -206,7 +206,7 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     return await LoadAllSubscriptionsAsync(currentTry);
@@ -218,7 +218,7 @@ namespace JallaLor.Logic
                     return await LoadAllSubscriptionsAsync(switchToHttp: true);
                 }
 
-                if (currentTry < 3)
+                if (currentTry < Retrycount)
                 {
                     currentTry++;
                     return await LoadAllSubscriptionsAsync(currentTry, true);
@@ -240,8 +240,8 @@ namespace JallaLor.Logic
                 var subsDataTask = sVpnApi.SubscriptionGetAsync(id);
                 if (LoadSubscriptionTimeout > 0)
                 {
-                    var task = await Task.WhenAny(subsDataTask, Task.Delay(LoadSubscriptionTimeout + 5000));
-                    if (task == subsDataTask) SubscriptionData = subsDataTask.Result;
+                    var completedTask = await Task.WhenAny(subsDataTask, Task.Delay(LoadSubscriptionTimeout + 5000));
+                    if (completedTask == subsDataTask) SubscriptionData = subsDataTask.Result;
                     else throw new Exception();
                 }
                 else
@@ -258,7 +258,7 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     return await LoadSubscriptionAsync(id, currentTry, needToAddInSubsList: needToAddInSubsList);
@@ -270,7 +270,7 @@ namespace JallaLor.Logic
                     return await LoadSubscriptionAsync(id, switchToHttp: true, needToAddInSubsList: needToAddInSubsList);
                 }
 
-                if (currentTry < 3)
+                if (currentTry < Retrycount)
                 {
                     currentTry++;
                     return await LoadSubscriptionAsync(id, currentTry, true, needToAddInSubsList: needToAddInSubsList);
@@ -310,7 +310,7 @@ namespace JallaLor.Logic
                     return false;
                 }
 
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     return await SubscriptionUpdate(currentTry);
@@ -322,7 +322,7 @@ namespace JallaLor.Logic
                     return await SubscriptionUpdate(switchToHttp: true);
                 }
 
-                if (currentTry < 3)
+                if (currentTry < Retrycount)
                 {
                     currentTry++;
                     return await SubscriptionUpdate(currentTry, true);
@@ -365,7 +365,7 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await LoadPortsAsync(subscriptionId, currentTry);
@@ -375,7 +375,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await LoadPortsAsync(subscriptionId, switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await LoadPortsAsync(subscriptionId, currentTry, true);
@@ -411,7 +411,7 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, currentTry);
@@ -421,7 +421,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, currentTry, true);
@@ -457,7 +457,7 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await DeletePortAsync(port, currentTry);
@@ -467,7 +467,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await DeletePortAsync(port, switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await DeletePortAsync(port, currentTry, true);
@@ -499,7 +499,7 @@ namespace JallaLor.Logic
             catch (Exception ex)
             {
                 Program.Log($"{currentTry + 1} attempt to send request failed. ", ex);
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await ClientActionConnectAsync(currentTry);
@@ -509,7 +509,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await ClientActionConnectAsync(switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await ClientActionConnectAsync(currentTry, true);
@@ -538,7 +538,7 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await ClientActionDisconnectAsync(currentTry);
@@ -548,7 +548,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await ClientActionDisconnectAsync(switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await ClientActionDisconnectAsync(currentTry, true);
@@ -574,7 +574,7 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     await LoadStealthPortsAsync(currentTry);
@@ -584,7 +584,7 @@ namespace JallaLor.Logic
                     SetBaseUrlHttp();
                     await LoadStealthPortsAsync(switchToHttp: true);
                 }
-                else if (currentTry < 3)
+                else if (currentTry < Retrycount)
                 {
                     currentTry++;
                     await LoadStealthPortsAsync(currentTry, true);
@@ -611,7 +611,7 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < 3 && !switchToHttp)
+                if (currentTry < Retrycount && !switchToHttp)
                 {
                     currentTry++;
                     return await FeedbackSendAsync(message, log, currentTry);
@@ -623,7 +623,7 @@ namespace JallaLor.Logic
                     return await FeedbackSendAsync(message, log, switchToHttp: true);
                 }
 
-                if (currentTry < 3)
+                if (currentTry < Retrycount)
                 {
                     currentTry++;
                     return await FeedbackSendAsync(message, log, currentTry, true);
