@@ -40,11 +40,11 @@ namespace JallaLor.Logic
         }
       }
     }
-    private static void Log(string logMessage, TextWriter w)
+    private static void Log(string logMessage, TextWriter writer)
     {
       try
       {
-        w.WriteLine(logMessage);
+        writer.WriteLine(logMessage);
       }
       catch
       {

@@ -11,12 +11,12 @@ namespace JallaLor.Logic
     public class LoginHandler
     {
         //true when signing in from the sign-in window, false on the automatic sign-in
-        private readonly bool _log;
+        private readonly bool _fromLoginWindow;
         private readonly LoginWindow _loginWindow;
 
         public LoginHandler(bool log, LoginWindow loginWindow, App app = null)
         {
-            _log = log;
+            _fromLoginWindow = log;
             _loginWindow = loginWindow;
         }
 
@@ -30,7 +30,7 @@ namespace JallaLor.Logic
                 if (await LoadSubscriptionsAsync())
                 {
                     Program.Log("Login succeeded");
-                    if (_log) SaveCredentials();
+                    if (_fromLoginWindow) SaveCredentials();
                     var mainWindow = new MainWindow();
                     Application.Current.MainWindow = mainWindow;
                     mainWindow.Show();
