@@ -117,60 +117,60 @@ namespace JallaLor
             // Splitting the template gives one entry per line, and its appSettings keys come in a
             // fixed order. The merge below relies on that order to find which keys follow the
             // file's last one.
-            string[] array = _configTemplate.Split(new string[2] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] templateLines = _configTemplate.Split(new string[2] { "\n", "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
             Program.Vpn.DeleteRasEntries();
             if (File.Exists(directoryName + "/JallaLor.exe.Config"))
             {
-                List<string> list = File.ReadAllLines(directoryName + "/JallaLor.exe.Config").ToList();
+                List<string> configLines = File.ReadAllLines(directoryName + "/JallaLor.exe.Config").ToList();
                 // The loop finds the first line holding an add key and walks forward to the first
                 // line after it that has none. It then reads the first quoted string of the line
                 // before that, which is the last key's name with its quotes. For example, if the
                 // file ends at KillSwitch, every template key from AutoSwitchAddress through
                 // ApplicationVersion is inserted at the stop line, before the closing appSettings
                 // tag.
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < configLines.Count; i++)
                 {
-                    if (!list[i].Contains("add key"))
+                    if (!configLines[i].Contains("add key"))
                     {
                         continue;
                     }
-                    int num = i;
-                    while (num < list.Count)
+                    int lineIndex = i;
+                    while (lineIndex < configLines.Count)
                     {
-                        if (!list[num].Contains("add key"))
+                        if (!configLines[lineIndex].Contains("add key"))
                         {
                             Regex regex = new Regex("\"([^\"]*)\"", RegexOptions.IgnoreCase);
-                            Match match = regex.Match(list[num - 1]);
-                            for (int j = 0; j < array.Length; j++)
+                            Match match = regex.Match(configLines[lineIndex - 1]);
+                            for (int j = 0; j < templateLines.Length; j++)
                             {
                                 // Matching with the quotes included keeps a short name such as
                                 // "Server" from matching inside "AutoSwitchServer". If the last
                                 // key is ApplicationVersion, the next template line is not a key,
                                 // so nothing is inserted. Both outer loops break after this first
                                 // key block.
-                                if (array[j].Contains(match.ToString()) && array[j + 1].Contains("add key"))
+                                if (templateLines[j].Contains(match.ToString()) && templateLines[j + 1].Contains("add key"))
                                 {
-                                    int num2 = j + 1;
-                                    while (array[num2].Contains("add key"))
+                                    int templateIndex = j + 1;
+                                    while (templateLines[templateIndex].Contains("add key"))
                                     {
-                                        // Inserting at num and then advancing num keeps the new
+                                        // Inserting at lineIndex and then advancing it keeps the new
                                         // keys in template order, and each insertion shifts the
                                         // closing lines down by one.
-                                        list.Insert(num, array[num2]);
-                                        num++;
-                                        num2++;
+                                        configLines.Insert(lineIndex, templateLines[templateIndex]);
+                                        lineIndex++;
+                                        templateIndex++;
                                     }
                                     break;
                                 }
                             }
                             break;
                         }
-                        num++;
+                        lineIndex++;
                     }
                     break;
                 }
-                // The whole list is written back even when nothing was inserted.
-                File.WriteAllLines(directoryName + "/JallaLor.exe.Config", list);
+                // All of configLines is written back even when nothing was inserted.
+                File.WriteAllLines(directoryName + "/JallaLor.exe.Config", configLines);
             }
             else
             {
@@ -178,7 +178,7 @@ namespace JallaLor
                 {
                     // When there is no config file, the full template is written as a new one.
                     File.Create(directoryName + "/JallaLor.exe.Config").Close();
-                    File.WriteAllLines(directoryName + "/JallaLor.exe.Config", array);
+                    File.WriteAllLines(directoryName + "/JallaLor.exe.Config", templateLines);
                 }
                 catch
                 {
