@@ -194,18 +194,17 @@ namespace JallaLor
             else
             {
                 _logEntries = Directory.GetFiles(directoryName + "\\logs", "*.txt");
-                string[] logEntries = _logEntries;
-                foreach (string text in logEntries)
+                foreach (string logFile in _logEntries)
                 {
                     try
                     {
-                        DateTime creationTimeUtc = File.GetCreationTimeUtc(text);
+                        DateTime creationTimeUtc = File.GetCreationTimeUtc(logFile);
                         // Age is measured from the creation time in UTC. A file created 8 days ago
                         // gives 8 > 7 and is removed, while one exactly 7 days old is kept. Errors
                         // on one file are swallowed, so the remaining files are still checked.
                         if ((DateTime.UtcNow - creationTimeUtc).TotalDays > 7.0)
                         {
-                            File.Delete(text);
+                            File.Delete(logFile);
                         }
                     }
                     catch
