@@ -52,14 +52,14 @@ namespace JallaLor.Windows
                     break;
             }
 
-            var configSection1 = (ConnectionStringsSection)ConfigurationManager
+            var connectionStringsSection = (ConnectionStringsSection)ConfigurationManager
                 .OpenExeConfiguration(ConfigurationUserLevel.None)
                 .GetSection("connectionStrings");
-            if (configSection1.SectionInformation.IsProtected)
+            if (connectionStringsSection.SectionInformation.IsProtected)
             {
-                configSection1.SectionInformation.UnprotectSection();
-                LoginBox.Text = configSection1.ConnectionStrings["username"].ConnectionString;
-                PasswordBox.Password = configSection1.ConnectionStrings["password"].ConnectionString;
+                connectionStringsSection.SectionInformation.UnprotectSection();
+                LoginBox.Text = connectionStringsSection.ConnectionStrings["username"].ConnectionString;
+                PasswordBox.Password = connectionStringsSection.ConnectionStrings["password"].ConnectionString;
                 SaveCredentials.IsChecked = true;
             }
             Program.Log("End login initialized");
