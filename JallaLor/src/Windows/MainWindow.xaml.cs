@@ -200,10 +200,10 @@ namespace JallaLor.Windows
             var mainArea = ProgramState.CurrentMainArea;
             var serverCombo = sender == IncomingServerMenu ? mainArea.IncomingCombo : mainArea.OutgoingCombo;
             var tag = ((MenuItem) e.OriginalSource).Tag;
-            if (tag is int server)
+            if (tag is int serverIndex)
             {
                 Program.Log("Tray server clicked");
-                serverCombo.SelectedIndex = server;
+                serverCombo.SelectedIndex = serverIndex;
             }
             else if (tag is string outlet)
             {
