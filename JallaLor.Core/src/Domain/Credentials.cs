@@ -23,33 +23,33 @@ namespace JallaLor.Core.Domain
 		/// </summary>
 		private static string ConvertToUnsecureLogin(SecureString secStrLogin)
 		{
-			IntPtr ptrMemoryMasterPassword = IntPtr.Zero;
+			IntPtr ptrMemoryLogin = IntPtr.Zero;
 
 			try
 			{
-				ptrMemoryMasterPassword = Marshal.SecureStringToGlobalAllocUnicode(secStrLogin);
+				ptrMemoryLogin = Marshal.SecureStringToGlobalAllocUnicode(secStrLogin);
 
-				return Marshal.PtrToStringUni(ptrMemoryMasterPassword);
+				return Marshal.PtrToStringUni(ptrMemoryLogin);
 			}
 			finally
 			{
-				Marshal.ZeroFreeGlobalAllocUnicode(ptrMemoryMasterPassword);
+				Marshal.ZeroFreeGlobalAllocUnicode(ptrMemoryLogin);
 			}
 		}
 
 		private static string ConvertToUnsecurePassword(SecureString secStrPassword)
         {
-			IntPtr ptrMemoryMasterPassword = IntPtr.Zero;
+			IntPtr ptrMemoryPassword = IntPtr.Zero;
 
 			try
 			{
-				ptrMemoryMasterPassword = Marshal.SecureStringToGlobalAllocUnicode(secStrPassword);
+				ptrMemoryPassword = Marshal.SecureStringToGlobalAllocUnicode(secStrPassword);
 
-				return Marshal.PtrToStringUni(ptrMemoryMasterPassword);
+				return Marshal.PtrToStringUni(ptrMemoryPassword);
 			}
 			finally
 			{
-				Marshal.ZeroFreeGlobalAllocUnicode(ptrMemoryMasterPassword);
+				Marshal.ZeroFreeGlobalAllocUnicode(ptrMemoryPassword);
 			}
 		}
 
@@ -94,9 +94,9 @@ namespace JallaLor.Core.Domain
 		/// <summary>
 		/// Decodes Base64 to UTF-8 text; malformed input throws.
 		/// </summary>
-		public string FuckYouHacker(string _string)
+		public string DecodeBase64(string base64)
         {
-			return Encoding.UTF8.GetString(Convert.FromBase64String(_string));
+			return Encoding.UTF8.GetString(Convert.FromBase64String(base64));
         }
 
 		public void Dispose()
