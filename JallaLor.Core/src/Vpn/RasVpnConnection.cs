@@ -29,8 +29,8 @@ namespace JallaLor.Core.Vpn
             {
                 try
                 {
-                    var s = _rasConnection.GetConnectionStatus();
-                    if (s.ConnectionState != RasConnectionState.Disconnected)
+                    var status = _rasConnection.GetConnectionStatus();
+                    if (status.ConnectionState != RasConnectionState.Disconnected)
                     {
                         return true;
                     }

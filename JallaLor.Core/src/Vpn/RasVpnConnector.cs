@@ -31,9 +31,9 @@ namespace JallaLor.Core.Vpn
 
         public override IList<VpnConnection> GetActiveConnections()
         {
-            var list = RasConnection.GetActiveConnections();
+            var activeConnections = RasConnection.GetActiveConnections();
             IList<VpnConnection> rasVpnConnections = new List<VpnConnection>();
-            foreach (var rasConnection in list)
+            foreach (var rasConnection in activeConnections)
             {
                 if (rasConnection.Device.DeviceType == RasDeviceType.Vpn ||
                     rasConnection.Device.DeviceType == RasDeviceType.PPPoE)
@@ -314,10 +314,10 @@ namespace JallaLor.Core.Vpn
                         }
                         else
                         {
-                            var i = 0;
+                            var currentEntryNumber = 0;
                             try
                             {
-                                i = int.Parse(_rasEntryName.Substring(9));
+                                currentEntryNumber = int.Parse(_rasEntryName.Substring(9));
                             }
                             catch
                             {
@@ -326,7 +326,7 @@ namespace JallaLor.Core.Vpn
 
                             for (var j = 0; j < phoneBook.Entries.Count; j++)
                             {
-                                if (j >= i)
+                                if (j >= currentEntryNumber)
                                 {
                                     if (phoneBook.Entries.Contains("JALLALOR " + (j + 1)) &&
                                         badConnectionName != "JALLALOR " + (j + 1))
@@ -340,7 +340,7 @@ namespace JallaLor.Core.Vpn
 
                             if (existingEntry == null)
                             {
-                                _rasEntryName = "JALLALOR " + (i + 1);
+                                _rasEntryName = "JALLALOR " + (currentEntryNumber + 1);
                             }
                         }
                     }
