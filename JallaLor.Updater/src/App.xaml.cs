@@ -88,8 +88,8 @@ namespace JallaLor.Updater
                 // argument.
                 if (Environment.GetCommandLineArgs()[1] == "49444b4641")
                 {
-                    MainWindow updatedWindow = new MainWindow(language);
-                    updatedWindow.Show();
+                    MainWindow updateWindow = new MainWindow(language);
+                    updateWindow.Show();
                 }
                 else
                 {
@@ -168,8 +168,8 @@ namespace JallaLor.Updater
                     // answer Yes before MainWindow opens.
                     if (MessageBox.Show(JallaLor.Updater.Properties.Resources.MessageBoxUpdateNotFromApp, JallaLor.Updater.Properties.Resources.MessageBoxTitleWarning, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                     {
-                        MainWindow ConfirmedUpdate = new MainWindow(language);
-                        ConfirmedUpdate.Show();
+                        MainWindow updateWindow = new MainWindow(language);
+                        updateWindow.Show();
                     }
                     else
                     {

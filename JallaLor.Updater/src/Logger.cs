@@ -46,11 +46,11 @@ namespace JallaLor.Updater
             }
         }
 
-        private static void WriteLog(string logMessage, TextWriter w)
+        private static void WriteLog(string logMessage, TextWriter writer)
         {
             try
             {
-                w.WriteLine(logMessage);
+                writer.WriteLine(logMessage);
             }
             catch
             {
