@@ -295,8 +295,8 @@ namespace JallaLor.Logic
                     if (ipAddressInfo.Address.AddressFamily == AddressFamily.InterNetwork)
                         address = ipAddressInfo.Address.ToString();
                 await sVpnApi.SubscriptionUpdateAsync(UserControls.PersonalArea.Id,
-                    OutletHandler.OutletsList[OutletHandler.OutletId],
-                    address, ServerHandler.ServersList[ServerHandler.IncomingId]);
+                    OutletHandler.OutletsList[OutletHandler.OutletIndex],
+                    address, ServerHandler.ServersList[ServerHandler.IncomingIndex]);
                 Program.Log($"SubscriptionUpdate API success, id:{UserControls.PersonalArea.Id}, current interface IP: {address}");
                 _localAddress = address;
                 SetBaseUrlHttps();

@@ -62,7 +62,7 @@ namespace JallaLor.Logic
                 return;
             }
 
-            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId];
+            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex];
             VpnState.InitActiveVpnConnections();
             var sameServerConnection = VpnState.Connections.FirstOrDefault(c => c.Host == server.Host || c.Host == server.ExternalIp);
             if (sameServerConnection != null)

@@ -12,7 +12,7 @@ namespace JallaLor.Logic
         //Combo index -> outlet id of the outlets of the current server
         public static Dictionary<int, long> OutletsList = new Dictionary<int, long>();
         //Index of the chosen outlet in the combo
-        public static int OutletId;
+        public static int OutletIndex;
 
         private static Timer _switchTimer;
         private static readonly object Locker = new object();
@@ -61,7 +61,7 @@ namespace JallaLor.Logic
                 return;
             }
 
-            var next = NextIndex(OutletId, OutletsList.Count, index => true);
+            var next = NextIndex(OutletIndex, OutletsList.Count, index => true);
             if (next != -1)
             {
                 Program.Log("Auto switching outlet");

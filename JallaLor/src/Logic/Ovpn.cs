@@ -18,7 +18,7 @@ namespace JallaLor.Logic
         public static bool StartOvpn()
         {
             var ovpnPath = ProgramState.ProgramPath + "\\ovpn";
-            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId];
+            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex];
             var config = ApiComm.CurrentSubscriptionData.OpenVpnConfigs?.FirstOrDefault(c => c.ServerId == server.Id);
             if (config == null)
             {

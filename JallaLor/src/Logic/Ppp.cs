@@ -14,7 +14,7 @@ namespace JallaLor.Logic
         //vpnType is the VPNType index: 0 PPTP, 1 L2TP and 4 IKEv2 match VpnConnectionType
         public static async Task VpnConnect(int vpnType, bool badConnection)
         {
-            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId];
+            var server = ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex];
             var subscription = ApiComm.CurrentSubscriptionData.Subscription;
             Program.Log("Dialing " + (VpnConnectionType) vpnType + " connection to " + server.Host +
                         (badConnection ? " through another entry" : ""));

@@ -128,12 +128,12 @@ namespace JallaLor.Logic
         + ", Is all routes On-link: " + _isAllOnLink, null);
       if (Ppp.IsNonJallaLorAlreadyConnected || _isAllOnLink)
       {
-        routeChanger.StartInfo.Arguments = "add " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp + " mask 255.255.255.255 " + _internetInterfaceAddress;
+        routeChanger.StartInfo.Arguments = "add " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp + " mask 255.255.255.255 " + _internetInterfaceAddress;
         Program.Log(routeChanger.StartInfo.Arguments, null);
       }
       else
       {
-        routeChanger.StartInfo.Arguments = "add " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp + " mask 255.255.255.255 " + _internetGateway;
+        routeChanger.StartInfo.Arguments = "add " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp + " mask 255.255.255.255 " + _internetGateway;
         Program.Log(routeChanger.StartInfo.Arguments, null);
       }
       routeChanger.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -202,7 +202,7 @@ namespace JallaLor.Logic
           WindowStyle = ProcessWindowStyle.Hidden,
           UseShellExecute = false,
           CreateNoWindow = true,
-          Arguments = "delete " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp
+          Arguments = "delete " + ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp
         }
       };
       routeChanger.Start();

@@ -15,8 +15,8 @@ namespace JallaLor.Logic
         }
 
         //Indexes of the chosen servers in the subscription's Servers (a double VPN's incoming combo shows InputServers)
-        public static int IncomingId;
-        public static int OutgoingId;
+        public static int IncomingIndex;
+        public static int OutgoingIndex;
         //Index in Servers -> server id
         public static Dictionary<int, long> ServersList = new Dictionary<int, long>();
         public static List<ServerData> IncomingServerDataList = new List<ServerData>();
@@ -49,7 +49,7 @@ namespace JallaLor.Logic
                 return;
             }
 
-            var next = OutletHandler.NextIndex(OutgoingId, OutgoingServerDataList.Count,
+            var next = OutletHandler.NextIndex(OutgoingIndex, OutgoingServerDataList.Count,
                 index => ((ServerData) mainArea.GetOutgoingServerValueInvoke(index)).IsEnabled);
             if (next != -1)
             {

@@ -30,7 +30,7 @@ namespace JallaLor.Logic
                 {
                     _server = new TcpClient(host, port);
                     var sslStream = new SslStream(_server.GetStream());
-                    sslStream.AuthenticateAsClient(ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].Host);
+                    sslStream.AuthenticateAsClient(ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].Host);
                     _listener = new TcpListener(IPAddress.Loopback, LocalPort);
                     _listener.Start();
                     if (_isStopped) break;

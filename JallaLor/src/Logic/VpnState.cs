@@ -665,8 +665,8 @@ namespace JallaLor.Logic
                             Thread.CurrentThread.IsBackground = true;
                             threadStart.Set();
                             SslTunnel.SslClientStart(!ProgramState.KillSwitch
-                                ? ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].Host
-                                : ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp);
+                                ? ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].Host
+                                : ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp);
                         }).Start();
                         threadStart.WaitOne();
                         threadStart.Dispose();
@@ -720,8 +720,8 @@ namespace JallaLor.Logic
                             Thread.CurrentThread.IsBackground = true;
                             threadStart.Set();
                             SshTunnel.SshClientStart(!ProgramState.KillSwitch
-                                ? ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].Host
-                                : ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp);
+                                ? ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].Host
+                                : ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp);
                         }).Start();
                         threadStart.WaitOne();
                         threadStart.Dispose();

@@ -220,11 +220,11 @@ public partial class MainArea : UserControl
         }
 
         IncomingCombo.SelectedIndex = selectedIndex;
-        ServerHandler.IncomingId = ApiComm.CurrentSubscriptionData.Servers.IndexOf(
+        ServerHandler.IncomingIndex = ApiComm.CurrentSubscriptionData.Servers.IndexOf(
             ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers, servers[selectedIndex].Id));
         if (ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             return;
-        ServerHandler.OutgoingId = IncomingCombo.SelectedIndex;
+        ServerHandler.OutgoingIndex = IncomingCombo.SelectedIndex;
         if (!_isSubscriptionChanged)
             return;
         ShowOutletsTray();
@@ -309,7 +309,7 @@ public partial class MainArea : UserControl
         }
 
         OutgoingCombo.SelectedIndex = selectedIndex;
-        ServerHandler.OutgoingId = OutgoingCombo.SelectedIndex;
+        ServerHandler.OutgoingIndex = OutgoingCombo.SelectedIndex;
         if (!_isSubscriptionChanged)
             return;
         ShowOutletsTray();
@@ -335,13 +335,13 @@ public partial class MainArea : UserControl
                 incomingServerMenu.Background.Opacity = 0.5;
             }
 
-            ServerHandler.IncomingId = ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable
+            ServerHandler.IncomingIndex = ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable
                 ? ApiComm.CurrentSubscriptionData.Servers.IndexOf(ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers,
                     ApiComm.CurrentSubscriptionData.InputServers[IncomingCombo.SelectedIndex].Id))
                 : IncomingCombo.SelectedIndex;
             if (!ApiComm.CurrentSubscriptionData.TariffPlan.IsDoubleVpnAvailable)
             {
-                ServerHandler.OutgoingId = IncomingCombo.SelectedIndex;
+                ServerHandler.OutgoingIndex = IncomingCombo.SelectedIndex;
                 ShowOutlets();
                 ProgramState.CurrentMainWindow.ToolTipCurrentOutgoingServer.Text =
                     ServerHandler.IncomingServerDataList[ProgramState.CurrentMainArea.IncomingCombo.SelectedIndex]
@@ -384,7 +384,7 @@ public partial class MainArea : UserControl
                 outgoingServerMenu.Background.Opacity = 0.5;
             }
 
-            ServerHandler.OutgoingId = OutgoingCombo.SelectedIndex;
+            ServerHandler.OutgoingIndex = OutgoingCombo.SelectedIndex;
             ShowOutlets();
             if (CurrentState == ProgramState.State.Connected)
                 ConnectLoadingSpinner.Visibility = Visibility.Visible;
@@ -413,7 +413,7 @@ public partial class MainArea : UserControl
 
             if (ProgramState.SynchronizeTimeZone && CurrentState == ProgramState.State.Connected)
                 TimeZoneChange.SetTimeZone(ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers,
-                    ServerHandler.ServersList[ServerHandler.OutgoingId]).Timezone);
+                    ServerHandler.ServersList[ServerHandler.OutgoingIndex]).Timezone);
             ProgramState.CurrentMainWindow.ToolTipCurrentOutgoingServer.Text =
                 ServerHandler.OutgoingServerDataList[ProgramState.CurrentMainArea.OutgoingCombo.SelectedIndex].Host +
                 " " + ServerHandler.OutgoingServerDataList[ProgramState.CurrentMainArea.OutgoingCombo.SelectedIndex]
@@ -515,7 +515,7 @@ public partial class MainArea : UserControl
         ProgramState.CurrentMainWindow.OutletMenu.Items.Clear();
         foreach (Outlet outlet in OutletHandler.OrderedOutletsList)
         {
-            if (outlet.ServerId == ServerHandler.ServersList[ServerHandler.OutgoingId])
+            if (outlet.ServerId == ServerHandler.ServersList[ServerHandler.OutgoingIndex])
             {
                 ApiComm.DisplayWrapper<Outlet> displayWrapper = new ApiComm.DisplayWrapper<Outlet>(outlet,
                     outlet.Address);
@@ -531,7 +531,7 @@ public partial class MainArea : UserControl
                 if (outlet.Id == ApiComm.CurrentSubscriptionData.Subscription.OutgoingOutletId)
                 {
                     OutletChoose.SelectedIndex = outletIndex;
-                    OutletHandler.OutletId = OutletChoose.SelectedIndex;
+                    OutletHandler.OutletIndex = OutletChoose.SelectedIndex;
                 }
 
                 ++outletIndex;
@@ -541,7 +541,7 @@ public partial class MainArea : UserControl
         if (OutletChoose.SelectedIndex < 0)
         {
             OutletChoose.SelectedIndex = 0;
-            OutletHandler.OutletId = OutletChoose.SelectedIndex;
+            OutletHandler.OutletIndex = OutletChoose.SelectedIndex;
         }
 
         ProgramState.PreviousOutletSelection =
@@ -797,7 +797,7 @@ public partial class MainArea : UserControl
 
         if (!_isChangingFromShowOutlets)
             BrushOutlet();
-        OutletHandler.OutletId = OutletChoose.SelectedIndex;
+        OutletHandler.OutletIndex = OutletChoose.SelectedIndex;
         if (Ovpn.IsOvpnActive || Ppp.ActiveConnection != null)
         {
             if (!_isChangingFromShowOutlets)
@@ -1031,7 +1031,7 @@ public partial class MainArea : UserControl
             Program.Log("State connecting. Killswitch is active, adding route to server");
             if (VPNType.SelectedIndex == 2) RouteChangeState.AddRouteToServer();
             if (!Wfp.UnblockConnectionToServerProcedure(
-                    ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp,
+                    ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp,
                     VpnState.InternetInterfaceIndex))
                 MessageBox.Show(Properties.Resources.MessageBoxWfpErrorUnblockToServer, Properties.Resources.Error, MessageBoxButton.OK,
                     MessageBoxImage.Error);
@@ -1059,7 +1059,7 @@ public partial class MainArea : UserControl
             if (Ppp.IsNonJallaLorAlreadyConnected) Program.Log("State trying to connect. And already connected");
             if (VPNType.SelectedIndex == 2) RouteChangeState.AddRouteToServer();
             if (!Wfp.UnblockConnectionToServerProcedure(
-                    ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingId].ExternalIp,
+                    ApiComm.CurrentSubscriptionData.Servers[ServerHandler.IncomingIndex].ExternalIp,
                     VpnState.InternetInterfaceIndex))
                 MessageBox.Show(Properties.Resources.MessageBoxWfpErrorUnblockToServer,
                     Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -1169,7 +1169,7 @@ public partial class MainArea : UserControl
         if (ProgramState.SynchronizeTimeZone)
         {
             TimeZoneChange.SetTimeZone(ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers,
-                ServerHandler.ServersList[ServerHandler.OutgoingId]).Timezone);
+                ServerHandler.ServersList[ServerHandler.OutgoingIndex]).Timezone);
         }
 
         Program.Log("State connected. Checking disable IPv6 option");

@@ -521,7 +521,7 @@ namespace JallaLor.UserControls
                         if (
                             !Wfp.UnblockConnectionToServerProcedure(
                                 ApiComm.CurrentSubscriptionData
-                                    .Servers[ServerHandler.IncomingId].ExternalIp,
+                                    .Servers[ServerHandler.IncomingIndex].ExternalIp,
                                 VpnState.InternetInterfaceIndex))
                             MessageBox.Show(Properties.Resources.MessageBoxWfpErrorUnblockToServer,
                                 Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -732,7 +732,7 @@ namespace JallaLor.UserControls
 
                 if (ProgramState.CurrentMainArea.CurrentState == ProgramState.State.Connected)
                     TimeZoneChange.SetTimeZone(ApiComm.GetById(ApiComm.CurrentSubscriptionData.Servers,
-                        ServerHandler.ServersList[ServerHandler.OutgoingId]).Timezone);
+                        ServerHandler.ServersList[ServerHandler.OutgoingIndex]).Timezone);
             }
             else
             {
