@@ -308,7 +308,7 @@ namespace JallaLor
                 }
                 else
                 {
-                    new LoginHandler(log: false, null, this).TryLogin();
+                    new LoginHandler(fromLoginWindow: false, null, this).TryLogin();
                 }
             }
         }

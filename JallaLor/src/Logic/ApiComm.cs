@@ -289,15 +289,15 @@ namespace JallaLor.Logic
 
             try
             {
-                Program.Log($"SubscriptionUpdate API request, id:{UserControls.PersonalArea.Id}");
+                Program.Log($"SubscriptionUpdate API request, id:{UserControls.PersonalArea.SelectedSubscriptionId}");
                 var address = "";
                 foreach (var ipAddressInfo in VpnState.CurrentVpnInterface.GetIPProperties().UnicastAddresses)
                     if (ipAddressInfo.Address.AddressFamily == AddressFamily.InterNetwork)
                         address = ipAddressInfo.Address.ToString();
-                await sVpnApi.SubscriptionUpdateAsync(UserControls.PersonalArea.Id,
+                await sVpnApi.SubscriptionUpdateAsync(UserControls.PersonalArea.SelectedSubscriptionId,
                     OutletHandler.OutletsList[OutletHandler.OutletIndex],
                     address, ServerHandler.ServersList[ServerHandler.IncomingIndex]);
-                Program.Log($"SubscriptionUpdate API success, id:{UserControls.PersonalArea.Id}, current interface IP: {address}");
+                Program.Log($"SubscriptionUpdate API success, id:{UserControls.PersonalArea.SelectedSubscriptionId}, current interface IP: {address}");
                 _localAddress = address;
                 SetBaseUrlHttps();
                 return true;
@@ -306,7 +306,7 @@ namespace JallaLor.Logic
             {
                 if (ex is JallaLorApiException apiEx && ApiErrorHandler.HandleApiError(apiEx))
                 {
-                    Program.Log($"SubscriptionUpdate API error, id:{UserControls.PersonalArea.Id}", apiEx);
+                    Program.Log($"SubscriptionUpdate API error, id:{UserControls.PersonalArea.SelectedSubscriptionId}", apiEx);
                     return false;
                 }
 
@@ -328,7 +328,7 @@ namespace JallaLor.Logic
                     return await SubscriptionUpdate(currentTry, true);
                 }
                 
-                Program.Log($"SubscriptionUpdate API error, id:{UserControls.PersonalArea.Id}", ex);
+                Program.Log($"SubscriptionUpdate API error, id:{UserControls.PersonalArea.SelectedSubscriptionId}", ex);
                 SetBaseUrlHttps();
                 return false;
             }

@@ -14,9 +14,9 @@ namespace JallaLor.Logic
         private readonly bool _fromLoginWindow;
         private readonly LoginWindow _loginWindow;
 
-        public LoginHandler(bool log, LoginWindow loginWindow, App app = null)
+        public LoginHandler(bool fromLoginWindow, LoginWindow loginWindow, App app = null)
         {
-            _fromLoginWindow = log;
+            _fromLoginWindow = fromLoginWindow;
             _loginWindow = loginWindow;
         }
 

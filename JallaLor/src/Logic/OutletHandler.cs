@@ -54,7 +54,7 @@ namespace JallaLor.Logic
             var mainArea = ProgramState.CurrentMainArea;
             var period = SwitchPeriod(ProgramState.AutoSwitchAddress == -1
                 ? -1
-                : ProgramState.CurrentSettingsArea?.GetAutoSwitchAddressCombo() ?? -1);
+                : ProgramState.CurrentSettingsArea?.GetAutoSwitchAddressIndex() ?? -1);
             if (mainArea == null || mainArea.CurrentState != ProgramState.State.Connected || period == null)
             {
                 Program.Log("Outlet manager stopped");

@@ -42,7 +42,7 @@ namespace JallaLor.Logic
             var mainArea = ProgramState.CurrentMainArea;
             var period = OutletHandler.SwitchPeriod(ProgramState.AutoSwitchServer == -1
                 ? -1
-                : ProgramState.CurrentSettingsArea?.GetAutoSwitchServerCombo() ?? -1);
+                : ProgramState.CurrentSettingsArea?.GetAutoSwitchServerIndex() ?? -1);
             if (mainArea == null || mainArea.CurrentState != ProgramState.State.Connected || period == null)
             {
                 Program.Log("Outgoing server manager stopped");

@@ -853,7 +853,7 @@ namespace JallaLor.Logic
                 System.Windows.MessageBoxImage.Warning);
         }
 
-        public static void GetSubnetMask()
+        public static void SetNetworkPrefix()
         {
             int[] prefixOctets = new int[4];
 

@@ -721,7 +721,7 @@ static class Wfp
 
     private static bool UnblockLanFilter()
     {
-        VpnState.GetSubnetMask();
+        VpnState.SetNetworkPrefix();
         FWP_V4_ADDR_AND_MASK_ subnet = new FWP_V4_ADDR_AND_MASK_()
         {
             addr = Ip.IpToHex(VpnState.NetworkPrefix),

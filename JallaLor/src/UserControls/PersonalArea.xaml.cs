@@ -19,7 +19,7 @@ namespace JallaLor.UserControls
 {
     public partial class PersonalArea : UserControl
     {
-        public static long Id;
+        public static long SelectedSubscriptionId;
         private static bool _isSubscriptionChanged;
         public bool IsNoActiveSubscriptions;
         private int _rowIndex;
@@ -50,11 +50,11 @@ namespace JallaLor.UserControls
         {
             Program.Log("Subscription radio button changed");
 
-            Id = long.Parse((sender as RadioButton).Tag.ToString());
+            SelectedSubscriptionId = long.Parse((sender as RadioButton).Tag.ToString());
             _isSubscriptionChanged = true;
 
-            ApiComm.CurrentSubscriptionData = ApiComm.SubscriptionsList[Id];
-            ApiComm.CurrentSubscription = ApiComm.SubscriptionsList[Id].Subscription;
+            ApiComm.CurrentSubscriptionData = ApiComm.SubscriptionsList[SelectedSubscriptionId];
+            ApiComm.CurrentSubscription = ApiComm.SubscriptionsList[SelectedSubscriptionId].Subscription;
 
             OutletHandler.OrderedOutletsList =
                 ApiComm.CurrentSubscriptionData.Outlets.OrderBy(element => element.Address);

@@ -22,14 +22,14 @@ namespace JallaLor.UserControls
             InitializeComponent();
         }
 
-        internal int GetAutoSwitchAddressCombo()
+        internal int GetAutoSwitchAddressIndex()
         {
             var index = 0;
             Dispatcher?.Invoke(delegate { index = AutoSwitchAddressCombo.SelectedIndex; });
             return index;
         }
 
-        internal int GetAutoSwitchServerCombo()
+        internal int GetAutoSwitchServerIndex()
         {
             var index = 0;
             Dispatcher?.Invoke(delegate { index = AutoSwitchServerCombo.SelectedIndex; });

@@ -123,7 +123,7 @@ namespace JallaLor.Windows
             var configuration = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             var settings = configuration.AppSettings.Settings;
             settings["LastLanguage"].Value = Program.Language.ToString();
-            settings["LastSubscriptionId"].Value = PersonalArea.Id.ToString();
+            settings["LastSubscriptionId"].Value = PersonalArea.SelectedSubscriptionId.ToString();
             settings["LastProtocol"].Value = ProgramState.CurrentMainArea.VPNType.SelectedIndex.ToString();
             settings["SimpleAppVersion"].Value = ProgramState.IsSimpleAppVersion.ToString();
             settings["AutoReconnect"].Value = ProgramState.ReconnectAutomatically.ToString();
