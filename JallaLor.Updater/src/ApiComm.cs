@@ -42,17 +42,7 @@ namespace JallaLor.Updater
             }
         }
 
-        //The retries after the first round stay on https: a network that blocks https gets nothing in clear
-        private static void SetBaseUrlHttp()
-        {
-            JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
-                new Uri("https://" + _apiAddress + "/api/v1/"),
-                "",
-                "");
-
-            JallaLorApi = new JallaLorApiConnector(JallaLorApiConnectionParams);
-        }
-
+        //The retries of the second round stay on https too: a network that blocks https gets nothing in clear
         private static void SetBaseUrlHttps()
         {
             JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
@@ -63,7 +53,7 @@ namespace JallaLor.Updater
             JallaLorApi = new JallaLorApiConnector(JallaLorApiConnectionParams);
         }
 
-        public static async System.Threading.Tasks.Task<string> GetUpdateUrlAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async System.Threading.Tasks.Task<string> GetUpdateUrlAsync(int currentTry = 0, bool secondRound = false)
         {
             if (JallaLorApi == null)
             {
@@ -80,14 +70,14 @@ namespace JallaLor.Updater
             }
             catch (Exception ex)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     return await GetUpdateUrlAsync(++currentTry);
                 }
 
-                if (switchToHttp == false)
+                if (secondRound == false)
                 {
-                    SetBaseUrlHttp();
+                    SetBaseUrlHttps();
                     return await GetUpdateUrlAsync(0, true);
                 }
                 if (currentTry < Retrycount)

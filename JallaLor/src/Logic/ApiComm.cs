@@ -71,16 +71,7 @@ namespace JallaLor.Logic
             }
         }
 
-        //The retries after the first round stay on https: a network that blocks https gets nothing in clear
-        private static void SetBaseUrlHttp()
-        {
-            Program.JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
-                new Uri("https://" + _apiAddress + "/api/v1/"),
-                Program.JallaLorApi.ConnectionParams.UnsecureLogin(),
-                Program.JallaLorApi.ConnectionParams.UnsecurePassword());
-            Program.JallaLorApi = new JallaLorApiConnector(Program.JallaLorApiConnectionParams);
-        }
-
+        //The retries of the second round stay on https too: a network that blocks https gets nothing in clear
         private static void SetBaseUrlHttps()
         {
             Program.JallaLorApiConnectionParams = new JallaLorApiConnectionParams(
@@ -90,7 +81,7 @@ namespace JallaLor.Logic
             Program.JallaLorApi = new JallaLorApiConnector(Program.JallaLorApiConnectionParams);
         }
 
-        public static async Task ClientLogOutAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task ClientLogOutAsync(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -106,15 +97,15 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await ClientLogOutAsync(currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await ClientLogOutAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await ClientLogOutAsync(secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -129,7 +120,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task LoadClientInfoAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task LoadClientInfoAsync(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -150,15 +141,15 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await LoadClientInfoAsync(currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await LoadClientInfoAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await LoadClientInfoAsync(secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -191,7 +182,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task<bool> LoadAllSubscriptionsAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task<bool> LoadAllSubscriptionsAsync(int currentTry = 0, bool secondRound = false)
         {
             Subscriptions?.Clear();
             var sVpnApi = Program.JallaLorApi;
@@ -206,16 +197,16 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     return await LoadAllSubscriptionsAsync(currentTry);
                 }
 
-                if (!switchToHttp)
+                if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    return await LoadAllSubscriptionsAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    return await LoadAllSubscriptionsAsync(secondRound: true);
                 }
 
                 if (currentTry < Retrycount)
@@ -230,7 +221,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task<bool> LoadSubscriptionAsync(long id, int currentTry = 0, bool switchToHttp = false, bool needToAddInSubsList = true)
+        public static async Task<bool> LoadSubscriptionAsync(long id, int currentTry = 0, bool secondRound = false, bool needToAddInSubsList = true)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return false;
@@ -258,16 +249,16 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     return await LoadSubscriptionAsync(id, currentTry, needToAddInSubsList: needToAddInSubsList);
                 }
 
-                if (!switchToHttp)
+                if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    return await LoadSubscriptionAsync(id, switchToHttp: true, needToAddInSubsList: needToAddInSubsList);
+                    SetBaseUrlHttps();
+                    return await LoadSubscriptionAsync(id, secondRound: true, needToAddInSubsList: needToAddInSubsList);
                 }
 
                 if (currentTry < Retrycount)
@@ -282,7 +273,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task<bool> SubscriptionUpdate(int currentTry = 0, bool switchToHttp = false)
+        public static async Task<bool> SubscriptionUpdate(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return false;
@@ -310,16 +301,16 @@ namespace JallaLor.Logic
                     return false;
                 }
 
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     return await SubscriptionUpdate(currentTry);
                 }
 
-                if (!switchToHttp)
+                if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    return await SubscriptionUpdate(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    return await SubscriptionUpdate(secondRound: true);
                 }
 
                 if (currentTry < Retrycount)
@@ -350,7 +341,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task LoadPortsAsync(long subscriptionId, int currentTry = 0, bool switchToHttp = false)
+        public static async Task LoadPortsAsync(long subscriptionId, int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -365,15 +356,15 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await LoadPortsAsync(subscriptionId, currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await LoadPortsAsync(subscriptionId, switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await LoadPortsAsync(subscriptionId, secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -389,7 +380,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task AddPortsAsync(long subscriptionId, int outletPort, int userPort, PortService service, PortType type, int currentTry = 0, bool switchToHttp = false)
+        public static async Task AddPortsAsync(long subscriptionId, int outletPort, int userPort, PortService service, PortType type, int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -411,15 +402,15 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await AddPortsAsync(subscriptionId, outletPort, userPort, service, type, secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -435,7 +426,7 @@ namespace JallaLor.Logic
                 }
             }
         }
-        public static async Task DeletePortAsync(Port port, int currentTry = 0, bool switchToHttp = false)
+        public static async Task DeletePortAsync(Port port, int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -457,15 +448,15 @@ namespace JallaLor.Logic
                     return;
                 }
 
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await DeletePortAsync(port, currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await DeletePortAsync(port, switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await DeletePortAsync(port, secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -482,7 +473,7 @@ namespace JallaLor.Logic
             }
         }
         
-        public static async Task ClientActionConnectAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task ClientActionConnectAsync(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -499,15 +490,15 @@ namespace JallaLor.Logic
             catch (Exception ex)
             {
                 Program.Log($"{currentTry + 1} attempt to send request failed. ", ex);
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await ClientActionConnectAsync(currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await ClientActionConnectAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await ClientActionConnectAsync(secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -522,7 +513,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task ClientActionDisconnectAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task ClientActionDisconnectAsync(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -538,15 +529,15 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await ClientActionDisconnectAsync(currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await ClientActionDisconnectAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await ClientActionDisconnectAsync(secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -561,7 +552,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task LoadStealthPortsAsync(int currentTry = 0, bool switchToHttp = false)
+        public static async Task LoadStealthPortsAsync(int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return;
@@ -574,15 +565,15 @@ namespace JallaLor.Logic
             }
             catch (Exception ex)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     await LoadStealthPortsAsync(currentTry);
                 }
-                else if (!switchToHttp)
+                else if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    await LoadStealthPortsAsync(switchToHttp: true);
+                    SetBaseUrlHttps();
+                    await LoadStealthPortsAsync(secondRound: true);
                 }
                 else if (currentTry < Retrycount)
                 {
@@ -597,7 +588,7 @@ namespace JallaLor.Logic
             }
         }
 
-        public static async Task<bool> FeedbackSendAsync(string message, string log, int currentTry = 0, bool switchToHttp = false)
+        public static async Task<bool> FeedbackSendAsync(string message, string log, int currentTry = 0, bool secondRound = false)
         {
             var sVpnApi = Program.JallaLorApi;
             if (sVpnApi is null) return false;
@@ -611,16 +602,16 @@ namespace JallaLor.Logic
             }
             catch (Exception e)
             {
-                if (currentTry < Retrycount && !switchToHttp)
+                if (currentTry < Retrycount && !secondRound)
                 {
                     currentTry++;
                     return await FeedbackSendAsync(message, log, currentTry);
                 }
 
-                if (!switchToHttp)
+                if (!secondRound)
                 {
-                    SetBaseUrlHttp();
-                    return await FeedbackSendAsync(message, log, switchToHttp: true);
+                    SetBaseUrlHttps();
+                    return await FeedbackSendAsync(message, log, secondRound: true);
                 }
 
                 if (currentTry < Retrycount)
