@@ -1317,8 +1317,8 @@ public partial class MainArea : UserControl
         SimpleProSwitch.IsEnabled = false;
         DoubleAnimation animation = new DoubleAnimation()
         {
-            To = new double?(0.0),
-            From = new double?(1.0),
+            To = 0.0,
+            From = 1.0,
             Duration = TimeSpan.FromMilliseconds(100.0),
             EasingFunction = new QuadraticEase()
         };
@@ -1326,12 +1326,12 @@ public partial class MainArea : UserControl
         {
             Children = {animation}
         };
-        storyboard.Completed += (EventHandler) ((o, e) =>
+        storyboard.Completed += (o, e) =>
         {
             whatYouNeedToHide.Visibility = Visibility.Hidden;
             SimpleProSwitch.IsEnabled = true;
             if (CurrentState == ProgramState.State.MainMenu) VPNType.SelectedIndex = 2;
-        });
+        };
         Storyboard.SetTarget(storyboard, whatYouNeedToHide);
         Storyboard.SetTargetProperty(storyboard,
             new PropertyPath(UIElement.OpacityProperty));
@@ -1344,8 +1344,8 @@ public partial class MainArea : UserControl
         SimpleProSwitch.IsEnabled = false;
         DoubleAnimation animation = new DoubleAnimation()
         {
-            To = new double?(1.0),
-            From = new double?(0.0),
+            To = 1.0,
+            From = 0.0,
             Duration = TimeSpan.FromMilliseconds(100.0),
             EasingFunction = new QuadraticEase()
         };
@@ -1353,7 +1353,7 @@ public partial class MainArea : UserControl
         {
             Children = {animation}
         };
-        storyboard.Completed += (EventHandler) ((o, e) =>
+        storyboard.Completed += (o, e) =>
         {
             whatYouNeedToResume.IsEnabled = true;
             SimpleProSwitch.IsEnabled = true;
@@ -1361,7 +1361,7 @@ public partial class MainArea : UserControl
                 VPNType.SelectedIndex = 2;
             OutletChoose.Style = (Style) this.FindResource("DefaultComboBoxStyle");
             VPNType.Style = (Style) this.FindResource("DefaultComboBoxStyle");
-        });
+        };
         Storyboard.SetTarget(storyboard, whatYouNeedToResume);
         Storyboard.SetTargetProperty(storyboard,
             new PropertyPath(UIElement.OpacityProperty));
